@@ -29,6 +29,15 @@ namespace DoomLoader.Doom
         public readonly HashSet<int> SecretLines = new HashSet<int>();
     }
 
+    /// <summary>
+    /// One moving-floor sector: its starting floor and the range every line's destination covers.
+    /// </summary>
+    public sealed class FloorMoverInfo
+    {
+        public int Sector;
+        public int Original, Low, High;
+    }
+
     // Doom geometry baked for the renderer: the geometry groups, the doors,
     // the floor movers, the line triggers and the player start.
     public sealed class LevelGeometry

@@ -699,7 +699,7 @@ namespace DoomLoader.Doom
                 int fs = _map.Sidedefs[ld.Front].Sector;
                 int bs = _map.Sidedefs[ld.Back].Sector;
                 // Impassable two-sided lines get a blocking-only collision wall.
-                if (ld.Has(Linedef.Impassable))
+                if (ld.Has(Linedef.Blocking))
                 {
                     Sector fsS = _map.Sectors[fs], bsS = _map.Sectors[bs];
                     DoorInfo df, db;
@@ -761,7 +761,7 @@ namespace DoomLoader.Doom
                 double upperH = _tex.GetWall(side.Upper) != null ? _tex.GetWall(side.Upper).Height : 128;
                 // Top-unpegged anchors the texture at this sector's ceiling; otherwise at the
                 // other ceiling plus the texture height, so it hangs down from there.
-                double anchor = l.Has(Linedef.TopUnpegged)
+                double anchor = l.Has(Linedef.UpperUnpegged)
                     ? sec.Ceiling
                     : other.Ceiling + upperH;
                 // Example: door ceiling 64, door floor 0, this ceiling 128 gives opened = 64 and

@@ -13,22 +13,25 @@ namespace DoomLoader.Doom
         public int Tics;
         public bool Bright; // full-brightness frame
         public bool Action; // an action fires on entering this frame
-        /// <summary>Parses "A4*,B4*,C6*,D6*,E6*"-style state strings (frame tics, * = bright, ! = action).</summary>
+        /// <summary>Parses "A4*,B4*,C6*,D6*,E6*"-style state strings (frame tics, * = bright, ! = action);
+        /// a step with several frame letters ("AB4*") is one step per letter.</summary>
         public static FrameStep[] Parse(string s)
         {
             // Null or empty input yields an empty sequence rather than an error.
             if (string.IsNullOrEmpty(s)) return new FrameStep[0];
             string[] parts = s.Split(',');
-            FrameStep[] arr = new FrameStep[parts.Length];
+            var arr = new System.Collections.Generic.List<FrameStep>();
             for (int i = 0; i < parts.Length; i++)
             {
                 string p = parts[i].Trim();
-                // Each step must be non-empty, begin with the frame letter and carry a number
-                // after it, or the indexing or int.Parse throws.
-                var st = new FrameStep { Frame = p[0] };
-                int j = 1;
+                // Each step must be non-empty, begin with a frame letter and carry a number
+                // after its letters, or the indexing or int.Parse throws.
+                int k = 1;
+                while (k < p.Length && !char.IsDigit(p[k]) && p[k] != '-') k++;
+                var st = new FrameStep();
+                int j = k;
                 while (j < p.Length && (char.IsDigit(p[j]) || p[j] == '-')) j++;
-                st.Tics = int.Parse(p.Substring(1, j - 1));
+                st.Tics = int.Parse(p.Substring(k, j - k));
                 // Characters after the number other than * and ! are ignored; example: B8*! gives
                 // frame B, 8 tics, bright and action.
                 for (; j < p.Length; j++)
@@ -36,9 +39,9 @@ namespace DoomLoader.Doom
                     if (p[j] == '*') st.Bright = true;
                     else if (p[j] == '!') st.Action = true;
                 }
-                arr[i] = st;
+                for (int f = 0; f < k; f++) { st.Frame = p[f]; arr.Add(st); }
             }
-            return arr;
+            return arr.ToArray();
         }
     }
 

@@ -19,5 +19,5 @@ namespace DoomLoader.Unity
 namespace DoomLoader.Doom
 {
     /// <summary>Which weapon family a line's special hints at.</summary>
-    public enum WeaponClass { Any, Pistol, Shotgun, Melee }
+    public enum WeaponClass { None, Pistol, Shotgun, Melee }
 }
