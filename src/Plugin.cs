@@ -18,6 +18,7 @@ using BepInEx.Logging;
 using DoomLoader.Doom;
 using DoomLoader.Unity;
 using HarmonyLib;
+using MeltySynth;
 using Sodalite.Api;
 using UnityEngine;
 using UnityEngine.SceneManagement;

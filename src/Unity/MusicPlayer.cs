@@ -6,6 +6,7 @@
  */
 using System.IO;
 using DoomLoader.Doom;
+using MeltySynth;
 using UnityEngine;
 
 namespace DoomLoader.Unity
