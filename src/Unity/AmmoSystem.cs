@@ -791,7 +791,7 @@ namespace DoomLoader.Unity
             // Health and armor are padded to three characters so the columns stay aligned; Mega
             // armor picks a different armor icon.
             sb.Append("{MEDIA0}").Append(Mathf.RoundToInt(HealthPercent()).ToString().PadLeft(3)).Append("% ")
-              .Append(Status.ArmorClass == ArmorClass.Mega ? "{ARM2A0}" : "{ARM1A0}").Append(Mathf.RoundToInt(Status.Armor).ToString().PadLeft(3)).Append("%\n");
+              .Append(Status.ArmorClass == 2 ? "{ARM2A0}" : "{ARM1A0}").Append(Mathf.RoundToInt(Status.Armor).ToString().PadLeft(3)).Append("%\n");
             sb.Append("{CLIPA0}").Append(Count(DoomAmmo.Bullets)).Append(" {SHELA0}").Append(Count(DoomAmmo.Shells)).Append('\n');
             sb.Append("{ROCKA0}").Append(Count(DoomAmmo.Rockets)).Append(" {CELLA0}").Append(Count(DoomAmmo.Cells));
             return sb.ToString();
@@ -834,7 +834,7 @@ namespace DoomLoader.Unity
                 (_message != null && Time.time < _messageUntil ? Wrap(_message.ToUpperInvariant(), 22) + "\n" : "")
                 + (!string.IsNullOrEmpty(_powerupLine) ? _powerupLine + "\n" : "")
                 + (keys.Length > 0 ? "KEYS" + keys + "\n" : "")
-                + "HLTH " + Mathf.RoundToInt(HealthPercent()).ToString().PadLeft(3) + "%  ARMR " + Mathf.RoundToInt(Status.Armor).ToString().PadLeft(3) + "%" + (Status.ArmorClass == ArmorClass.Mega ? " B" : Status.ArmorClass == ArmorClass.Green ? " G" : "") + "\n"
+                + "HLTH " + Mathf.RoundToInt(HealthPercent()).ToString().PadLeft(3) + "%  ARMR " + Mathf.RoundToInt(Status.Armor).ToString().PadLeft(3) + "%" + (Status.ArmorClass == 2 ? " B" : Status.ArmorClass == 1 ? " G" : "") + "\n"
                 + Line("BULL", DoomAmmo.Bullets) + "\n"
                 + Line("SHEL", DoomAmmo.Shells) + "\n"
                 + Line("RCKT", DoomAmmo.Rockets) + "\n"
