@@ -16,7 +16,7 @@ namespace DoomLoader.Doom
             for (int i = 0; i < Pixels.Length; i++) Pixels[i] = -1;
         }
 
-        public byte[] ToRgbaBottomUp(DoomPalette pal, int colormap)
+        public byte[] ToRgbaBottomUp(DoomPalette pal, int colormap = 0)
         {
             var rgba = new byte[Width * Height * 4];
             var map = pal.Colormap(colormap);

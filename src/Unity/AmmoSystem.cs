@@ -1609,7 +1609,7 @@ namespace DoomLoader.Unity
         }
 
         /// <summary>Swap an existing sprite object to another lump (animations and the like).</summary>
-        public void SetSpriteFrame(GameObject go, string lump, int light)
+        public void SetSpriteFrame(GameObject go, string lump, int light = -1)
         {
             // Swaps only mesh and material, keeping position and rotation.
             if (go == null || !SpriteParts(lump, light, out var mat, out var mesh)) return;

@@ -835,7 +835,7 @@ namespace DoomLoader.Unity
             float kinetic = Mathf.Max(d.Dam_TotalKinetic, d.Dam_Blunt + d.Dam_Piercing + d.Dam_Cutting);
             float raw = kinetic + d.Dam_Thermal + d.Dam_TotalEnergetic;
             var klass = d.Class == FistVR.Damage.DamageClass.Melee ? CR.HitKind.Melee
-                : d.Class == FistVR.Damage.DamageClass.Explosive ? CR.HitKind.Blast
+                : d.Class == FistVR.Damage.DamageClass.Explosive ? CR.HitKind.Explosive
                 : d.Class == FistVR.Damage.DamageClass.Projectile ? CR.HitKind.Bullet
                 : CR.HitKind.Other;
             int dmg = CR.HitDamage(raw, klass, Tuning);

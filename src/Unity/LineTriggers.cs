@@ -238,8 +238,8 @@ namespace DoomLoader.Unity
                 var l = _map.Linedefs[trig.Line];
                 var va = _map.Vertices[l.V1];
                 var vb = _map.Vertices[l.V2];
-                var A = new Vector2(va.X, va.Y);
-                var B = new Vector2(vb.X, vb.Y);
+                var A = new Vector2((float)va.X, (float)va.Y);
+                var B = new Vector2((float)vb.X, (float)vb.Y);
                 bool go = false;
                 if (trig.IsWalk)
                 {
@@ -473,8 +473,8 @@ namespace DoomLoader.Unity
             var l = _map.Linedefs[line];
             var va = _map.Vertices[l.V1];
             var vb = _map.Vertices[l.V2];
-            A = new Vector2(va.X, va.Y);
-            B = new Vector2(vb.X, vb.Y);
+            A = new Vector2((float)va.X, (float)va.Y);
+            B = new Vector2((float)vb.X, (float)vb.Y);
         }
 
         /// <summary>A point 24 map units off the middle of a line, on its back
@@ -536,7 +536,7 @@ namespace DoomLoader.Unity
                 case DoomLoader.Doom.TriggerAction.Door:
                     // Keyed doors need the key; without it the door refuses
                     // with a sound and a message:
-                    if (t.Key != DoomLoader.Doom.KeyDef.None && RequireKeys
+                    if (t.Key != DoomLoader.Doom.DoorKey.None && RequireKeys
                         && (DoorController.Player == null
                             || !DoorController.Player.HasKey(t.Key)))
                     {

@@ -232,7 +232,7 @@ namespace DoomLoader.Unity
 		/// larger of radius and 1 m: with radius 1.5 and p.y 0, a hit at y 2 fails; with radius 0.5
 		/// the limit is still 1 m.
 		/// </summary>
-		public static bool Sample(Vector3 p, out NavMeshHit hit, float radius, int areaMask)
+		public static bool Sample(Vector3 p, out NavMeshHit hit, float radius, int areaMask = -1)
 		{
 			if (!NavMesh.SamplePosition(p, out hit, radius, areaMask)) return false;
 			// A hit on a floor far above or below (closer in plan than our own floor) doesn't count.
@@ -1206,7 +1206,7 @@ namespace DoomLoader.Unity
 						if (Sample(pos, out nm, 2f, -1)) pos = nm.position;
 						if (def.DropType != 0 && def.DropAmount > 0)
 							Ammo.DropPickup(def.DropType, def.DropAmount, BesideCorpse(pos), 200);
-						if (def.WeaponDrop != WeaponClass.None && _dropRng.NextDouble() < WeaponDropChance)
+						if (def.WeaponDrop != DropWeapon.None && _dropRng.NextDouble() < WeaponDropChance)
 							Ammo.DropWeapon(def.WeaponDrop, pos);
 					}
 				}

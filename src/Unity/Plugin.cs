@@ -97,7 +97,7 @@ namespace DoomLoader.Unity
             {
                 // Checked first, so a keyed door reports false even when it has a visible trigger
                 // line.
-                if (Door == null || Door.Key != KeyLock.None) { return false; }
+                if (Door == null || Door.Key != DoorKey.None) { return false; }
                 // A secret trigger linedef is invisible to monsters in the original, so it
                 // doesn't open anything. Only a regular (visible) trigger line counts.
                 foreach (int line in Door.TriggerLines)
@@ -166,7 +166,7 @@ namespace DoomLoader.Unity
         /// </summary>
         private Vector3 ToLocal(Vertex v)
         {
-            return new Vector3(v.X * MetersPerUnit, 0f, v.Y * MetersPerUnit);
+            return new Vector3((float)v.X * MetersPerUnit, 0f, (float)v.Y * MetersPerUnit);
         }
 
         /// <summary>Remote activation driven by the original trigger linedef.</summary>
@@ -328,7 +328,7 @@ namespace DoomLoader.Unity
         private bool KeyOk()
         {
             // Unlocked doors and disabled key checks always pass.
-            if (Door.Key == KeyLock.None || !RequireKeys) { return true; }
+            if (Door.Key == DoorKey.None || !RequireKeys) { return true; }
             return Player != null && Player.HasKey(Door.Key);
         }
 
@@ -377,7 +377,7 @@ namespace DoomLoader.Unity
         {
             // With no trigger lines there is no segment to approach, so monsters cannot use the
             // door.
-            if (Door.Key != KeyLock.None || _lineA.Count == 0) { return false; }
+            if (Door.Key != DoorKey.None || _lineA.Count == 0) { return false; }
             // Every live monster is tested against every visible line, so the cost each frame
             // grows with monsters times lines.
             foreach (Vector3 p in MonsterManager.LivePositions())

@@ -247,7 +247,7 @@ namespace DoomLoader.Unity
             if (pool.Count == 0) return null;
             // Without random mode the first entry is used. That entry is stable, because pools are
             // filled in the sorted order of Picatinny.
-            return RandomMode != RandomWeapons.None ? pool[_rng.Next(pool.Count)] : pool[0];
+            return RandomMode != RandomWeapons.Off ? pool[_rng.Next(pool.Count)] : pool[0];
         }
 
         private List<FVRObject> Picatinny()
