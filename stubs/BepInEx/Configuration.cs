@@ -52,6 +52,9 @@ namespace BepInEx.Configuration
 
         public ConfigDefinition Definition { get; internal set; }
         internal abstract object Boxed { get; }
+
+        /// <summary>The value, as a settings menu sets it.</summary>
+        public abstract object BoxedValue { set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -66,6 +69,7 @@ namespace BepInEx.Configuration
 
         internal void Load(T value) { _value = value; }
         internal override object Boxed { get { return _value; } }
+        public override object BoxedValue { set { Value = (T)value; } }
     }
 
     public struct KeyboardShortcut
@@ -99,6 +103,12 @@ namespace BepInEx.Configuration
                     _read[section + "\n" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
             }
+        }
+
+        /// <summary>A bound entry, as a settings menu finds it.</summary>
+        public ConfigEntryBase this[string section, string key]
+        {
+            get { return _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key); }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)

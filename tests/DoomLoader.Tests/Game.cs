@@ -1,0 +1,64 @@
+/*
+ * The game with the plug-in loaded through the example host, once for all tests that drive it: a
+ * game folder in a temporary directory whose config points WadPath at freedoom2.wad and Map at
+ * MAP01, and the first Load pressed. The plug-in's log is kept for the tests to read.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using DoomLoader.Unity;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DoomLoader.Tests
+{
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<Game> { }
+
+    public sealed class Game
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+        public readonly Plugin Plugin;
+        private readonly StringWriter _log = new StringWriter();
+
+        public Game()
+        {
+            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "local.doomloader.cfg"),
+                "[General]\nWadPath = " + Iwad.Doom2 + "\nMap = MAP01\n");
+            Directory.SetCurrentDirectory(Folder);
+            Console.SetOut(TextWriter.Synchronized(_log));
+            Plugin = Host.Start();
+            Press("Load");
+            Run(3f);
+        }
+
+        public string Log { get { return _log.ToString(); } }
+        public int Mark() { return Log.Length; }
+        public string LogSince(int mark) { return Log.Substring(mark); }
+
+        public void Run(float seconds) { Engine.Run(seconds); }
+        public void Press(string label) { Assert.True(Host.Press(label), label); Engine.Frame(); }
+        public ConfigEntryBase Setting(string section, string key) { return Plugin.Config[section, key]; }
+
+        /// <summary>The built level's root object, null when none is loaded.</summary>
+        public GameObject Level
+        {
+            get { var a = UnityEngine.Object.FindObjectsOfType<TextureAnimator>(); return a.Length > 0 ? a[a.Length - 1].gameObject : null; }
+        }
+
+        /// <summary>Builds the map from the wrist menu's Load button.</summary>
+        public void Load(string map)
+        {
+            Setting("General", "Map").BoxedValue = map;
+            Press("Load");
+            Run(0.5f);
+            Assert.Equal("DoomLevel_" + map, Level.name);
+        }
+
+        public T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsOfType<T>(); }
+    }
+}
