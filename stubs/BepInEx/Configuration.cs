@@ -54,7 +54,7 @@ namespace BepInEx.Configuration
         internal abstract object Boxed { get; }
 
         /// <summary>The value, as a settings menu sets it.</summary>
-        public abstract object BoxedValue { set; }
+        public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
 
         internal void Load(T value) { _value = value; }
         internal override object Boxed { get { return _value; } }
-        public override object BoxedValue { set { Value = (T)value; } }
+        public override object BoxedValue { get { return _value; } set { Value = (T)value; } }
     }
 
     public struct KeyboardShortcut

@@ -4,10 +4,13 @@
  * MAP01, and the first Load pressed. The plug-in's log is kept for the tests to read.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
+using DoomLoader.Doom;
 using DoomLoader.Unity;
+using FistVR;
 using UnityEngine;
 using Xunit;
 
@@ -60,5 +63,40 @@ namespace DoomLoader.Tests
         }
 
         public T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsOfType<T>(); }
+
+        private readonly Dictionary<string, KeyValuePair<DoomMap, LevelGeometryBuilder>> _maps = new Dictionary<string, KeyValuePair<DoomMap, LevelGeometryBuilder>>();
+
+        /// <summary>The loaded map as the core reads it, and its geometry builder (for SectorAt).</summary>
+        public KeyValuePair<DoomMap, LevelGeometryBuilder> Map(string name)
+        {
+            if (_maps.TryGetValue(name, out var m)) return m;
+            var wad = new WadFile(Iwad.Doom2);
+            var map = DoomMap.Load(wad, name);
+            var builder = new LevelGeometryBuilder(map, new DoomTextures(wad), 1f / 32f);
+            builder.Build();
+            return _maps[name] = new KeyValuePair<DoomMap, LevelGeometryBuilder>(map, builder);
+        }
+
+        /// <summary>The world point of a map spot, on its sector's floor, in the loaded level.</summary>
+        public Vector3 Spot(double x, double y)
+        {
+            var m = Map(Level.name.Substring("DoomLevel_".Length));
+            float mpu = (float)Setting("General", "MetersPerUnit").BoxedValue;
+            int sector = m.Value.SectorAt(x, y);
+            return Level.transform.TransformPoint(new Vector3((float)x * mpu, m.Key.Sectors[sector].Floor * mpu, (float)y * mpu));
+        }
+
+        /// <summary>Walks the player's feet in a straight line to the point, 0.1 m a frame.</summary>
+        public void WalkTo(Vector3 feet)
+        {
+            Transform rig = GM.CurrentPlayerRoot;
+            while ((feet - rig.position).magnitude > 0.1f)
+            {
+                rig.position = rig.position + (feet - rig.position).normalized * 0.1f;
+                Engine.Frame();
+            }
+            rig.position = feet;
+            Engine.Frame();
+        }
     }
 }
