@@ -13,12 +13,11 @@ using UnityEngine;
 
 public static class Host
 {
-    /// <summary>Starts the game and loads the plug-in, once.</summary>
+    /// <summary>Starts the game and loads the plug-in.</summary>
     public static DoomLoader.Plugin Start()
     {
         GM.Boot();
-        DoomLoader.Plugin plugin = UnityEngine.Object.FindObjectsOfType<DoomLoader.Plugin>().Length > 0
-            ? UnityEngine.Object.FindObjectsOfType<DoomLoader.Plugin>()[0] : Chainloader.Load<DoomLoader.Plugin>();
+        DoomLoader.Plugin plugin = Chainloader.Load<DoomLoader.Plugin>();
         Engine.Frame();
         return plugin;
     }
