@@ -1,8 +1,9 @@
 /*
  * The start: the host's part and no more. It starts the stand-in game (the player rig) and engine,
  * loads the plug-in as BepInEx's chainloader does, in the working folder as the game folder, then,
- * for each argument, presses the wrist-menu button whose label starts with it, or for "wait:5"
- * runs 5 s of frames. Frames run between presses and a few seconds after the last.
+ * for each argument, presses the wrist-menu button whose label starts with it, for "wait:5" runs
+ * 5 s of frames, or for "key:F8" presses that key. Frames run between presses and a few seconds
+ * after the last.
  */
 using System;
 using System.Globalization;
