@@ -1,6 +1,7 @@
 /*
  * Stand-in for a small part of the host game's content, as a plain data table: the guns the
- * plug-in's config names with their magazines and rounds, a melee weapon, picatinny attachments
+ * plug-in's config names with their magazines and rounds, a revolver with its speedloader, a rifle
+ * with its stripper clip, an underbarrel grenade launcher, a melee weapon, picatinny attachments
  * with the features powerups look for, and Sosig templates for the enemy IDs the monster table
  * lists. Fill puts them into IM (OD, odicTagCategory, CompatMags, odicSosigObjsByID) and AM.
  */
@@ -20,6 +21,8 @@ namespace FistVR
             FVRObject r762 = Round("Cartridge762x39", FireArmRoundType.a762_39_Soviet);
             FVRObject rocket = Round("RPG7Rocket", FireArmRoundType.aRPG7Rocket);
             FVRObject slug = Round("RailgunSlug", FireArmRoundType.aRailgunSlug);
+            Round("Cartridge357Magnum", FireArmRoundType.a357_Magnum);
+            Round("Grenade40mmHE", FireArmRoundType.a40_46_Grenade);
 
             FVRObject m9 = Mag("MagazineM9A1", FireArmMagazineType.m9_19_M9, FireArmRoundType.a9_19_Parabellum, 15);
             FVRObject m9a3 = Mag("MagazineM9A3", FireArmMagazineType.m9_19_M9, FireArmRoundType.a9_19_Parabellum, 17);
@@ -44,6 +47,15 @@ namespace FistVR
                 FireArmRoundType.a762_39_Soviet, akMag).TagFirearmFiringModes.Add(FVRObject.OTagFirearmFiringMode.FullAuto);
             Gun("HiroEnkiYTRailgun", "Railgun", FVRObject.OTagFirearmSize.Oversize, auto, FVRObject.OTagFirearmRoundPower.AntiMaterial,
                 FireArmRoundType.aRailgunSlug, railMag);
+            Gun("SW686", "S&W 686", pistol, FVRObject.OTagFirearmAction.Revolver, FVRObject.OTagFirearmRoundPower.Pistol,
+                FireArmRoundType.a357_Magnum).CompatibleSpeedLoaders.Add(Add(new FVRObject { ItemID = "Speedloader686", DisplayName = "Speedloader686",
+                Category = Cat.SpeedLoader, RoundType = FireArmRoundType.a357_Magnum, MagazineCapacity = 6, Kind = typeof(Speedloader) }));
+            FVRObject sks = Gun("SKS", "SKS", FVRObject.OTagFirearmSize.FullSize, auto, FVRObject.OTagFirearmRoundPower.Intermediate, FireArmRoundType.a762_39_Soviet);
+            sks.ClipType = FireArmClipType.SKS;
+            sks.CompatibleClips.Add(Add(new FVRObject { ItemID = "StripperClipSKS", DisplayName = "StripperClipSKS", Category = Cat.Clip,
+                RoundType = FireArmRoundType.a762_39_Soviet, ClipType = FireArmClipType.SKS, MagazineCapacity = 10, Kind = typeof(FVRFireArmClip) }));
+            Add(new FVRObject { ItemID = "M203", DisplayName = "M203", Category = Cat.Attachment, TagSet = FVRObject.OTagSet.Real,
+                TagAttachmentFeature = FVRObject.OTagAttachmentFeature.ProjectileWeapon, RoundType = FireArmRoundType.a40_46_Grenade, Kind = typeof(AttachableFirearmInterface) });
             FVRObject saw = Add(new FVRObject { ItemID = "Chainsaw", DisplayName = "Chainsaw", Category = Cat.MeleeWeapon, Kind = typeof(FVRMeleeWeapon) });
 
             Attachment("MicroDot", "Micro Dot Reflex Sight", FVRObject.OTagAttachmentFeature.Reflex);

@@ -1,8 +1,9 @@
 /*
  * Stand-in for the host game's items (FistVR): FVRObject, the item table's entries, whose
  * GetGameObject builds a prefab with the right component (firearm, magazine, clip, speedloader,
- * round, rail attachment, melee weapon); held objects report IsHeld and their hand; magazines,
- * clips and speedloaders hold rounds; a firearm fires from its magazine and chambers.
+ * round, rail attachment, underbarrel launcher, melee weapon); held objects report IsHeld and
+ * their hand; magazines, clips and speedloaders hold rounds; a firearm fires from its magazine
+ * and chambers.
  */
 using System;
 using System.Collections.Generic;
@@ -10,10 +11,10 @@ using UnityEngine;
 
 namespace FistVR
 {
-    public enum FireArmRoundType { a9_19_Parabellum, a12g_Shotgun, a762_39_Soviet, aRPG7Rocket, a40_46_Grenade, aRailgunSlug }
+    public enum FireArmRoundType { a9_19_Parabellum, a12g_Shotgun, a762_39_Soviet, aRPG7Rocket, a40_46_Grenade, aRailgunSlug, a357_Magnum }
     public enum FireArmRoundClass { FMJ, Buckshot, HE }
     public enum FireArmMagazineType { mNone, m9_19_M9, mSpectreM4, mAKM, mRailgun }
-    public enum FireArmClipType { None }
+    public enum FireArmClipType { None, SKS }
 
     public class AnvilAsset : ScriptableObject { }
 
@@ -77,6 +78,7 @@ namespace FistVR
                 mag.RoundType = RoundType; mag.MagazineType = MagazineType; mag.m_capacity = mag.m_numRounds = MagazineCapacity;
             }
             else if (main is FVRFireArmClip clip) { clip.RoundType = RoundType; clip.m_capacity = clip.m_numRounds = MagazineCapacity; }
+            else if (main is AttachableFirearmInterface ub) { ub.FA = _prefab.AddComponent<AttachableFirearm>(); ub.FA.RoundType = RoundType; }
             else if (main is FVRFireArmRound round) round.RoundType = RoundType;
             else if (main is Speedloader sl)
                 for (int i = 0; i < MagazineCapacity; i++)
