@@ -1,7 +1,8 @@
 /*
  * The game with the plug-in loaded through the example host, once for all tests that drive it: a
- * game folder in a temporary directory whose config points WadPath at freedoom2.wad and Map at
- * MAP01, and the first Load pressed. The plug-in's log is kept for the tests to read.
+ * game folder in a temporary directory whose config points WadPath at freedoom2.wad, Map at
+ * MAP01 and SoundFont at TimGM6mb.sf2, and the first Load pressed. The plug-in's log is kept for
+ * the tests to read.
  */
 using System;
 using System.Collections.Generic;
@@ -31,7 +32,7 @@ namespace DoomLoader.Tests
         {
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "local.doomloader.cfg"),
-                "[General]\nWadPath = " + Iwad.Doom2 + "\nMap = MAP01\n");
+                "[General]\nWadPath = " + Iwad.Doom2 + "\nMap = MAP01\n[Music]\nSoundFont = /usr/share/sounds/sf2/TimGM6mb.sf2\n");
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(TextWriter.Synchronized(_log));
             Plugin = Host.Start();

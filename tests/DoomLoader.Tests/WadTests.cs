@@ -19,7 +19,7 @@ namespace DoomLoader.Tests
 
     public class WadTests
     {
-        static string WritePwad(List<(string Name, byte[] Data)> lumps)
+        internal static string WritePwad(List<(string Name, byte[] Data)> lumps)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wad");
             using (var w = new BinaryWriter(File.Create(path)))
