@@ -1356,8 +1356,9 @@ namespace DoomLoader
             // the next map. On the last map it simply stays put.
             if (!_intermissionOn.Value || _level == null)
             {
+                ArmorPatch.Paused = true; // the level has ended: no more damage during the pause
                 yield return new WaitForSeconds(1.2f);
-                _exiting = false;
+                ArmorPatch.Paused = _exiting = false;
                 if (next != null) LoadMap(next);
                 yield break;
             }

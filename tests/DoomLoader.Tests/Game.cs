@@ -31,7 +31,7 @@ namespace DoomLoader.Tests
         {
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "local.doomloader.cfg"),
-                "[General]\nWadPath = " + Iwad.Doom2 + "\nMap = MAP01\n");
+                "[General]\nWadPath = " + Iwad.Doom2 + "\nMap = MAP01\n[Music]\nSoundFont = /usr/share/sounds/sf2/TimGM6mb.sf2\n");
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(TextWriter.Synchronized(_log));
             Plugin = Host.Start();

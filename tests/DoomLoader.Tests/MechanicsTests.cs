@@ -3,6 +3,7 @@
  * moving floors, switches and animated textures, teleports, and exits with the intermission.
  */
 using System.Linq;
+using DoomLoader.Doom;
 using DoomLoader.Unity;
 using FistVR;
 using UnityEngine;
@@ -197,6 +198,127 @@ namespace DoomLoader.Tests
             monster.TeleportTo(_game.Spot(544, -520), 270f);
             for (int i = 0; i < 150 && (monster.Feet - _game.Spot(1312, 1120)).magnitude > 1f; i++) Engine.Frame();
             Assert.InRange((monster.Feet - _game.Spot(1312, 1120)).magnitude, 0f, 1f);
+        }
+
+        [Fact]
+        public void ExitSwitchCountsTheStatsShowsTheIntermissionUntilTriggerPressesThenTheNextMap()
+        {
+            try
+            {
+                _game.Load("MAP01");
+                GameObject level = _game.Level;
+                Jump(216, -560);
+                int mark = _game.Mark();
+                Touch(216, -616);                 // exit switch 774
+                Assert.StartsWith("SW2COMP_", Switch(774).sharedMaterial.mainTexture.name);
+                Assert.True(Heard("DSSWTCHX"));
+                string log = _game.LogSince(mark);
+                Assert.Contains("Exit from MAP01 -> MAP02", log);
+                Assert.Matches(@"Level stats: kills 0/15 \(0%\), items 0/24 \(0%\), secrets 0/3 \(0%\), time 0:0\d, par 0:30\.", log);
+                Assert.All(level.transform.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+                Texture screen = _game.All<MeshRenderer>().Single(r => r.name == "Screen").sharedMaterial.mainTexture;
+                Assert.Equal(new[] { 320, 200 }, new[] { screen.width, screen.height });
+                Assert.Equal("D_DM2INT", _game.All<MusicPlayer>().Single().Playing);
+                _game.Run(0.9f);                  // 35 tics of pause, then the kills count up
+                Assert.False(Heard("DSBAREXP"));
+                _game.Run(0.2f);
+                Assert.True(Heard("DSBAREXP"));
+                Hand.Trigger();                   // the rest counts at once, then the next press moves on
+                _game.Run(0.2f);
+                Hand.Trigger();
+                _game.Run(1.6f);
+                Assert.Equal("DoomLevel_MAP02", _game.Level.name);
+                Assert.Equal("D_STALKS", _game.All<MusicPlayer>().Single().Playing);
+            }
+            finally { _game.Load("MAP01"); }
+        }
+
+        [Fact]
+        public void SecretExitLineAndSpecial11FloorEndTheLevelAfterAShortPauseWithTheIntermissionOff()
+        {
+            // freedoom has no special-11 floor: a PWAD's MAP01 is freedoom2's with its start sector's special set to 11
+            var iwad = new WadFile(Iwad.Doom2);
+            int map01 = iwad.Find("MAP01").Index;
+            string pwad = System.IO.Path.Combine(_game.Folder, "special11.wad");
+            using (var w = new System.IO.BinaryWriter(System.IO.File.Create(pwad)))
+            {
+                var lumps = Enumerable.Range(map01, 11).Select(i => iwad.Lumps[i]).ToList();
+                byte[][] data = lumps.Select(l => iwad.Read(l) ?? new byte[0]).ToArray();
+                data[8][22] = 11;                 // SECTORS: sector 0's special
+                w.Write(System.Text.Encoding.ASCII.GetBytes("PWAD"));
+                w.Write(lumps.Count);
+                w.Write(12 + data.Sum(d => d.Length));
+                foreach (byte[] d in data) w.Write(d);
+                for (int i = 0, at = 12; i < lumps.Count; at += data[i].Length, i++)
+                {
+                    w.Write(at);
+                    w.Write(data[i].Length);
+                    w.Write(System.Text.Encoding.ASCII.GetBytes(lumps[i].Name.PadRight(8, '\0')));
+                }
+            }
+            try
+            {
+                _game.Setting("Gameplay", "Intermission").BoxedValue = false;
+                _game.Load("MAP15");
+                Jump(-256, -530);                 // secret exit lines 562..565 around (-256, -576)
+                int mark = _game.Mark();
+                _game.WalkTo(_game.Spot(-256, -576));
+                Assert.Contains("Secret exit from MAP15 -> MAP31", _game.LogSince(mark));
+                Assert.Contains("Level stats: kills 0/", _game.LogSince(mark));
+                _game.Run(0.8f);
+                Assert.Equal("DoomLevel_MAP15", _game.Level.name);
+                _game.Run(0.4f);
+                Assert.Equal("DoomLevel_MAP31", _game.Level.name);
+
+                _game.Setting("General", "Pwad").BoxedValue = pwad;
+                _game.Load("MAP01");              // the player stands at the start, in sector 0
+                GM.CurrentPlayerBody.RegisterPlayerHit(GM.CurrentPlayerBody.GetMaxHealthPlayerRaw() * 0.7f);
+                mark = _game.Mark();
+                _game.Run(1f);                    // one 20% burn: 30% -> 10%
+                Assert.Contains("Exit from MAP01 -> MAP02", _game.LogSince(mark));
+                _game.Run(1.3f);
+                Assert.Equal("DoomLevel_MAP02", _game.Level.name);
+                Assert.False(GM.IsDead());        // the floor burns no more once the level has ended
+            }
+            finally
+            {
+                GM.CurrentPlayerBody.ResetHealth();
+                _game.Setting("Gameplay", "Intermission").BoxedValue = true;
+                _game.Setting("General", "Pwad").BoxedValue = "";
+                _game.Load("MAP01");
+            }
+        }
+
+        [Fact]
+        public void KillingTheBossEndsTheLevelAndAfterTheLastMapItComesBack()
+        {
+            try
+            {
+                _game.Setting("General", "WadPath").BoxedValue = Iwad.Doom1;
+                _game.Load("E4M8");
+                int mark = _game.Mark();
+                foreach (ClassicMonster boss in _game.All<ClassicMonster>().Where(m => m.Def.DoomType == 7))
+                    while (!boss.IsDead)
+                        boss.Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_TotalKinetic = 20000f, Dam_Piercing = 20000f });
+                _game.Run(1.1f);
+                Assert.Contains("Boss defeated on E4M8.", _game.LogSince(mark));
+                Assert.Contains("Exit from E4M8: that was the last map in this WAD.", _game.LogSince(mark));
+                Assert.Contains("Level stats: kills 1/", _game.LogSince(mark));
+                Assert.Equal("D_INTER", _game.All<MusicPlayer>().Single().Playing);
+                _game.Run(0.5f);
+                Hand.Trigger();
+                _game.Run(0.2f);
+                Hand.Trigger();
+                _game.Run(0.2f);
+                Assert.Contains("That was the last level; back to it.", _game.LogSince(mark));
+                Assert.Equal("DoomLevel_E4M8", _game.Level.name);
+                Assert.All(_game.Level.transform.GetComponentsInChildren<Renderer>(), r => Assert.True(r.enabled));
+            }
+            finally
+            {
+                _game.Setting("General", "WadPath").BoxedValue = Iwad.Doom2;
+                _game.Load("MAP01");
+            }
         }
     }
 }
