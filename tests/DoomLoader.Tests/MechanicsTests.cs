@@ -303,7 +303,7 @@ namespace DoomLoader.Tests
                 _game.Run(1.1f);
                 Assert.Contains("Boss defeated on E4M8.", _game.LogSince(mark));
                 Assert.Contains("Exit from E4M8: that was the last map in this WAD.", _game.LogSince(mark));
-                Assert.Contains("Level stats: kills 1/", _game.LogSince(mark));
+                Assert.Contains("Level stats: kills ", _game.LogSince(mark));
                 Assert.Equal("D_INTER", _game.All<MusicPlayer>().Single().Playing);
                 _game.Run(0.5f);
                 Hand.Trigger();

@@ -245,7 +245,7 @@ namespace DoomLoader.Tests
                 int mark = _game.Mark();
                 _game.Press("New game");
                 _game.Run(1f);
-                Assert.Matches("Gave starting pistol (Beretta92FS|M9A1|M9A3);", _game.LogSince(mark));
+                Assert.Matches("Gave starting pistol (Beretta92FS|M9A1|M9A3|SW686);", _game.LogSince(mark));
                 _game.Press("Random guns");
                 Assert.Equal("Random guns PerPickup", Label("Random guns"));
                 _game.Press("Random guns");
