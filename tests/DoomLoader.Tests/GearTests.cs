@@ -129,6 +129,35 @@ namespace DoomLoader.Tests
         }
 
         [Fact]
+        public void WithoutStbarTheLidShowsTheIconCountersAndTheFace()
+        {
+            // freedoom2 with its STBAR lump renamed.
+            byte[] wad = File.ReadAllBytes(Iwad.Doom2);
+            int count = System.BitConverter.ToInt32(wad, 4), dir = System.BitConverter.ToInt32(wad, 8);
+            for (int i = 0; i < count; i++)
+                if (System.Text.Encoding.ASCII.GetString(wad, dir + i * 16 + 8, 8).TrimEnd('\0') == "STBAR") wad[dir + i * 16 + 8] = (byte)'X';
+            string path = Path.Combine(_game.Folder, "nostbar.wad");
+            File.WriteAllBytes(path, wad);
+            int mark = _game.Mark();
+            try
+            {
+                _game.Setting("General", "WadPath").BoxedValue = path;
+                Fresh();
+                Assert.Contains("Status bar: the WAD has no STBAR, keeping the icon lid.", _game.LogSince(mark));
+                Assert.False(_game.All<MeshRenderer>().Any(r => r.name == "StatusBar"));
+                Assert.True(_game.All<MeshRenderer>().Single(r => r.name == "Face").enabled);
+                BitmapText lid = _game.All<BitmapText>().Single();
+                Assert.Contains("{MEDIA0}100% {ARM1A0}  0%\n{CLIPA0} 50/200", Traverse.Create(lid).Field("_text").GetValue<string>());
+            }
+            finally
+            {
+                _game.Setting("General", "WadPath").BoxedValue = Iwad.Doom2;
+                Fresh();
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void PouchTurnsLoadersIntoAmmoAndHandsThemOutForTheGunInTheOtherHand()
         {
             Fresh();
