@@ -70,8 +70,8 @@ namespace FistVR
                 var chamber = new GameObject("Chamber", true);
                 chamber.transform.SetParent(_prefab.transform, false);
                 gun.Chambers.Add(chamber.AddComponent<FVRFireArmChamber>());
-                gun.MountPoint = new GameObject("Mount", true).AddComponent<FVRFireArmAttachmentMount>();
-                gun.MountPoint.transform.SetParent(_prefab.transform, false);
+                gun.Mount = new GameObject("Mount", true).AddComponent<FVRFireArmAttachmentMount>();
+                gun.Mount.transform.SetParent(_prefab.transform, false);
             }
             else if (main is FVRFireArmMagazine mag)
             {
@@ -126,21 +126,10 @@ namespace FistVR
         public Transform ClipMountPos;
         public FVRFireArmMagazine Magazine;
         internal readonly List<FVRFireArmChamber> Chambers = new List<FVRFireArmChamber>();
-        internal FVRFireArmAttachmentMount MountPoint;
+        /// <summary>The gun's rail, where attachments mount.</summary>
+        public FVRFireArmAttachmentMount Mount;
 
         public List<FVRFireArmChamber> GetChambers() { return Chambers; }
-
-        /// <summary>The gun's rail, where attachments mount.</summary>
-        public FVRFireArmAttachmentMount Mount { get { return MountPoint; } }
-
-        /// <summary>The player loads a magazine into the gun.</summary>
-        public void LoadMag(FVRFireArmMagazine mag)
-        {
-            if (mag.m_hand != null) mag.m_hand.EndInteractionIfHeld(mag);
-            mag.transform.SetParent(transform, false);
-            mag.FireArm = this;
-            Magazine = mag;
-        }
 
         public void EjectMag(bool PhysicalRelease = false)
         {

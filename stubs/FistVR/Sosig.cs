@@ -73,7 +73,7 @@ namespace FistVR
         public float DamMult_Projectile = 1f, DamMult_Explosive = 1f, DamMult_Melee = 1f, DamMult_Piercing = 1f,
             DamMult_Blunt = 1f, DamMult_Cutting = 1f, DamMult_Thermal = 1f;
         /// <summary>What its links can take before it dies.</summary>
-        public float Health = 1000f;
+        internal float Health = 1000f;
         private int _iff, _originalIff;
         private Material _invis;
 
