@@ -144,7 +144,7 @@ namespace DoomLoader.Tests
                 _game.Setting("General", "WadPath").BoxedValue = path;
                 Fresh();
                 Assert.Contains("Status bar: the WAD has no STBAR, keeping the icon lid.", _game.LogSince(mark));
-                Assert.False(_game.All<MeshRenderer>().Any(r => r.name == "StatusBar"));
+                Assert.DoesNotContain(_game.All<MeshRenderer>(), r => r.name == "StatusBar");
                 Assert.True(_game.All<MeshRenderer>().Single(r => r.name == "Face").enabled);
                 BitmapText lid = _game.All<BitmapText>().Single();
                 Assert.Contains("{MEDIA0}100% {ARM1A0}  0%\n{CLIPA0} 50/200", Traverse.Create(lid).Field("_text").GetValue<string>());
