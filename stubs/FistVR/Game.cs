@@ -130,7 +130,8 @@ namespace FistVR
         private List<AIEntity> PlayerEntities = new List<AIEntity>();
 
         public bool IsGhosted { get { return false; } }
-        public float VisibilityMult { get { return 1f; } }
+        /// <summary>How much harder the player is to see: the player entity's multiplier.</summary>
+        public float VisibilityMult { get { return PlayerEntities[0].VisibilityMultiplier; } }
 
         internal void AddEntity(AIEntity e) { PlayerEntities.Add(e); }
 
@@ -241,12 +242,12 @@ namespace FistVR
         public void MakeFriendly(int iff) { _friends.Add(iff); }
         public void MakeEnemy(int iff) { _friends.Remove(iff); }
 
-        /// <summary>An enemy player within the entity's sight range.</summary>
+        /// <summary>An enemy player within the entity's sight range, shortened as the player is harder to see.</summary>
         public bool HasFreshTarget()
         {
             FVRPlayerBody body = GM.CurrentPlayerBody;
             if (Entity == null || body == null || body.Dead || IsFriend(body.GetPlayerIFF())) return false;
-            return Vector3.Distance(Entity.transform.position, body.Head.position) <= Entity.MaximumSightRange * body.VisibilityMult;
+            return Vector3.Distance(Entity.transform.position, body.Head.position) <= Entity.MaximumSightRange / body.VisibilityMult;
         }
     }
 }
