@@ -2232,8 +2232,8 @@ namespace DoomLoader.Unity
                 else if (p.Item != null) taken = ApplyItem(p.Item);
                 else taken = p.Def.Apply(Pool);
 
-                if (taken && p.Key != null)
-                    Message("Picked up a " + p.Key.Name + ".");
+                if (taken)
+                    Message("Picked up " + (p.Key != null ? "a " + p.Key.Name : p.Item != null ? p.Item.Name : p.Def.Name) + ".");
                 if (taken)
                 {
                     if (p.Key != null) DoomSfx.Play("DSITEMUP", head.position, 0.9f);

@@ -75,6 +75,7 @@ namespace DoomLoader.Tests
                 _game.WalkTo(_game.Spot(-160, 32));              // a stimpack
                 Assert.Equal(60, Mathf.RoundToInt(Ammo.HealthPercent()));
                 Assert.Contains(_game.All<AudioSource>(), s => s.clip != null && s.clip.name == "DSITEMUP");
+                Assert.Equal("PICKED UP STIMPACK.", Traverse.Create(_game.All<BitmapText>().Single()).Field("_text").GetValue<string>());
                 _game.WalkTo(_game.Spot(248, 112));              // past a stimpack, onto a health bonus
                 _game.WalkTo(_game.Spot(600, 128));              // past an armor bonus, onto a clip
                 Assert.Equal(71, Mathf.RoundToInt(Ammo.HealthPercent()));
@@ -89,13 +90,13 @@ namespace DoomLoader.Tests
                 Assert.Contains("Picked up Clip (dropped) -> ", _game.LogSince(mark));
 
                 // Built again, the map leaves out what was taken; at the exit switch the bonuses count.
-                int taken = Regex.Matches(_game.LogSince(mark), @"Picked up (?!Clip \(dropped)").Count;
+                int taken = Regex.Matches(_game.LogSince(mark), @"\] Picked up (?!Clip \(dropped)").Count;
                 _game.Press("Load");
                 Assert.Contains("Placed " + (45 - taken) + " pickups", _game.LogSince(mark));
                 _game.WalkTo(_game.Spot(216, -640));
                 Hand(0).transform.position = _game.Spot(216, -616) + Vector3.up;
                 _game.Run(0.1f);
-                Assert.Contains("items " + Regex.Matches(_game.LogSince(mark), "Picked up (Health|Armor) bonus").Count + "/24 (", _game.LogSince(mark));
+                Assert.Contains("items " + Regex.Matches(_game.LogSince(mark), @"\] Picked up (Health|Armor) bonus").Count + "/24 (", _game.LogSince(mark));
             }
             finally { Fresh(); }
         }
