@@ -1,6 +1,7 @@
 /*
- * Stand-in for Unity's navigation (UnityEngine.AI): a build is done at once, sampling answers the
- * point asked, a path is straight and complete, and a NavMeshAgent walks its transform straight
+ * Stand-in for Unity's navigation (UnityEngine.AI): a build is done at once and keeps the walls of
+ * its sources, sampling answers the point asked, a path is straight and complete unless a wall of
+ * the added navigation data stands across it, and a NavMeshAgent walks its transform straight
  * toward its destination at its speed each frame.
  */
 using System.Collections.Generic;
@@ -35,12 +36,55 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshData : Object
     {
+        /// <summary>The steep triangles of the sources, three world points each.</summary>
+        private readonly List<Vector3> _walls = new List<Vector3>();
+        private float _climb;
+
         public NavMeshData(int agentTypeID) { }
+
+        internal void Bake(NavMeshBuildSettings settings, List<NavMeshBuildSource> sources)
+        {
+            _walls.Clear();
+            _climb = settings.agentClimb;
+            foreach (NavMeshBuildSource s in sources)
+            {
+                if (!(s.sourceObject is Mesh mesh)) continue;
+                Vector3[] v = mesh.vertices;
+                int[] t = mesh.triangles;
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 a = s.transform.MultiplyPoint3x4(v[t[i]]), b = s.transform.MultiplyPoint3x4(v[t[i + 1]]), c = s.transform.MultiplyPoint3x4(v[t[i + 2]]);
+                    Vector3 n = Vector3.Cross(b - a, c - a);
+                    if (Mathf.Abs(n.y) < 0.7f * n.magnitude) { _walls.Add(a); _walls.Add(b); _walls.Add(c); }
+                }
+            }
+        }
+
+        /// <summary>Whether a wall crosses the straight way from a to b, above what an agent climbs.</summary>
+        internal bool Blocks(Vector3 a, Vector3 b)
+        {
+            Vector3 lift = Vector3.up * (_climb + 0.1f), from = a + lift, d = b - a;
+            for (int i = 0; i < _walls.Count; i += 3)
+            {
+                // Moller-Trumbore: the segment meets the triangle at a fraction of its length in 0..1.
+                Vector3 e1 = _walls[i + 1] - _walls[i], e2 = _walls[i + 2] - _walls[i], p = Vector3.Cross(d, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1e-8f) continue;
+                Vector3 s = from - _walls[i];
+                float u = Vector3.Dot(s, p) / det;
+                if (u < 0f || u > 1f) continue;
+                Vector3 q = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(d, q) / det, t = Vector3.Dot(e2, q) / det;
+                if (w >= 0f && u + w <= 1f && t >= 0f && t <= 1f) return true;
+            }
+            return false;
+        }
     }
 
     public struct NavMeshDataInstance
     {
         public bool valid { get; internal set; }
+        internal NavMeshData Data;
     }
 
     public sealed class NavMeshPath
@@ -57,8 +101,15 @@ namespace UnityEngine.AI
             return new NavMeshBuildSettings { agentRadius = 0.5f, agentHeight = 2f, agentClimb = 0.4f };
         }
 
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData) { return new NavMeshDataInstance { valid = true }; }
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) { }
+        private static readonly List<NavMeshData> Added = new List<NavMeshData>();
+
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
+        {
+            Added.Add(navMeshData);
+            return new NavMeshDataInstance { valid = true, Data = navMeshData };
+        }
+
+        public static void RemoveNavMeshData(NavMeshDataInstance handle) { Added.Remove(handle.Data); }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
@@ -68,7 +119,7 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.status = NavMeshPathStatus.PathComplete;
+            path.status = Added.Exists(d => d.Blocks(sourcePosition, targetPosition)) ? NavMeshPathStatus.PathPartial : NavMeshPathStatus.PathComplete;
             return true;
         }
     }
@@ -77,11 +128,14 @@ namespace UnityEngine.AI
     {
         public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
         {
-            return new NavMeshData(0);
+            var data = new NavMeshData(0);
+            data.Bake(buildSettings, sources);
+            return data;
         }
 
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
         {
+            data.Bake(buildSettings, sources);
             return new AsyncOperation { Done = true };
         }
     }

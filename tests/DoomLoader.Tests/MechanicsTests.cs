@@ -201,6 +201,21 @@ namespace DoomLoader.Tests
         }
 
         [Fact]
+        public void AMonsterWithNoWayToThePlayerIsLedToATeleporter()
+        {
+            _game.Load("MAP01");
+            Jump(1312, 1060);                     // by teleporter 937's destination, walls between the player and the pad
+            ClassicMonster monster = Monster();
+            monster.TeleportTo(_game.Spot(544, -420), 90f);
+            monster.Hurt(1);                      // awake, chasing
+            _game.Run(4f);
+            Vector3 at = _game.Level.transform.InverseTransformPoint(monster.Feet) * 32f;
+            Assert.InRange(at.x, 540f, 548f);     // straight to the pad, not toward the player
+            Assert.InRange(at.z, -530f, -500f);   // at its line
+            Assert.InRange(_game.Level.transform.InverseTransformPoint(monster.Agent.steeringTarget).z * 32f, -570f, -540f);
+        }
+
+        [Fact]
         public void ExitSwitchCountsTheStatsShowsTheIntermissionUntilTriggerPressesThenTheNextMap()
         {
             try
