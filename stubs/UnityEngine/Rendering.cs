@@ -17,10 +17,10 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        private Vector3[] _vertices = new Vector3[0];
+        internal Vector3[] _vertices = new Vector3[0];
         private Vector2[] _uv = new Vector2[0];
         private Color[] _colors = new Color[0];
-        private int[][] _indices = { new int[0] };
+        internal int[][] _indices = { new int[0] };
 
         public Bounds bounds { get; set; }
         // Like Unity, the array getters hand out copies.

@@ -54,9 +54,10 @@ namespace DoomLoader.Tests
             get { var a = UnityEngine.Object.FindObjectsOfType<TextureAnimator>(); return a.Length > 0 ? a[a.Length - 1].gameObject : null; }
         }
 
-        /// <summary>Builds the map from the wrist menu's Load button.</summary>
+        /// <summary>Builds the map from the wrist menu's Load button, the player at full health (monsters shoot).</summary>
         public void Load(string map)
         {
+            GM.CurrentPlayerBody.ResetHealth();
             Setting("General", "Map").BoxedValue = map;
             Press("Load");
             Run(0.5f);

@@ -196,7 +196,8 @@ namespace DoomLoader.Tests
             Jump(544, -760);                      // a monster chasing the player walks over the line
             ClassicMonster monster = Monster();
             monster.TeleportTo(_game.Spot(544, -520), 270f);
-            for (int i = 0; i < 150 && (monster.Feet - _game.Spot(1312, 1120)).magnitude > 1f; i++) Engine.Frame();
+            monster.Hurt(1);                      // awake, chasing: the wall before the pad hides the player
+            for (int i = 0; i < 400 && (monster.Feet - _game.Spot(1312, 1120)).magnitude > 1f; i++) Engine.Frame();
             Assert.InRange((monster.Feet - _game.Spot(1312, 1120)).magnitude, 0f, 1f);
         }
 
