@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Sodalite mod's API (Sodalite.Api): the wrist menu keeps its sections and
  * buttons so a host can list them and press one (run its delegate), and SosigAPI.Spawn
- * instantiates a template's Sosig at a point with the spawn options.
+ * instantiates a template's Sosig at a point with the spawn options (it starts on its first frame).
  */
 using System;
 using System.Collections.Generic;
@@ -64,7 +64,6 @@ namespace Sodalite.Api
             int n = template.SosigPrefabs.Count;
             GameObject prefab = template.SosigPrefabs[Mathf.Min((int)(UnityEngine.Random.value * n), n - 1)].GetGameObject();
             Sosig sosig = UnityEngine.Object.Instantiate(prefab, position, rotation).GetComponent<Sosig>();
-            sosig.Init();
             sosig.SetIFF(spawnOptions.IFF);
             sosig.SetOriginalIFFTeam(spawnOptions.IFF);
             if (spawnOptions.SpawnActivated && spawnOptions.SpawnState == Sosig.SosigOrder.GuardPoint)

@@ -24,12 +24,12 @@ namespace FistVR
         private FVRPlayerBody _body;
         private FVRMovementManager _movement;
         private FVRSceneSettings _settings;
-        private AIManager _ai;
+        internal AIManager AI;
 
         public static FVRPlayerBody CurrentPlayerBody { get { return Instance != null ? Instance._body : null; } }
         public static FVRMovementManager CurrentMovementManager { get { return Instance != null ? Instance._movement : null; } }
         public static FVRSceneSettings CurrentSceneSettings { get { return Instance != null ? Instance._settings : null; } }
-        public static AIManager CurrentAIManager { get { return Instance != null ? Instance._ai : null; } }
+        public static AIManager CurrentAIManager { get { return Instance != null ? Instance.AI : null; } }
         public static Transform CurrentPlayerRoot { get { return Instance != null && Instance._movement != null ? Instance._movement.transform : null; } }
 
         public static bool IsDead() { return CurrentPlayerBody != null && CurrentPlayerBody.Dead; }
@@ -78,7 +78,7 @@ namespace FistVR
         {
             var scene = new GameObject("_SceneSettings");
             _settings = scene.AddComponent<FVRSceneSettings>();
-            _ai = scene.AddComponent<AIManager>();
+            scene.AddComponent<AIManager>();
             _movement.TeleportToPoint(Vector3.zero, true, Vector3.forward);
         }
 
@@ -91,7 +91,11 @@ namespace FistVR
         }
     }
 
-    public class AIManager : MonoBehaviour { }
+    /// <summary>A scene's AI: the newest one is GM's current.</summary>
+    public class AIManager : MonoBehaviour
+    {
+        private void Awake() { GM.Instance.AI = this; }
+    }
 
     public class FVRSceneSettings : MonoBehaviour
     {

@@ -1,9 +1,12 @@
 /*
  * Stand-in for the host game's enemies (FistVR's Sosig): a body with a NavMeshAgent, a core
- * rigidbody, links that take Damage, an AI entity and IFF priorities. Damage on a link counts
- * against the Sosig's health and it dies (BodyState Dead) when that runs out; orders move its
- * agent. Templates (SosigEnemyTemplate) name its prefab and weapons.
+ * rigidbody, links that take Damage, an AI entity and IFF priorities. It starts (Init) at its
+ * first frame and fails to without the scene's AI manager. Damage on a link counts against the
+ * Sosig's health and it dies (BodyState Dead) when that runs out; orders move its agent; an
+ * invisibility material goes on its links' renderers. Templates (SosigEnemyTemplate) name its
+ * prefab and weapons.
  */
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -75,11 +78,14 @@ namespace FistVR
         /// <summary>What its links can take before it dies.</summary>
         internal float Health = 1000f;
         private int _iff, _originalIff;
-        private Material _invis;
+
+        private void Start() { Init(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Init()
         {
+            // It joins the scene's AI, as the game's Sosig does.
+            if (GM.CurrentAIManager == null) throw new NullReferenceException("Sosig.Init: the scene has no AI manager");
             Priority = new AIEntityIFFPriority { Entity = E };
             BodyState = SosigBodyState.InControl;
         }
@@ -94,7 +100,7 @@ namespace FistVR
         public int GetIFF() { return _iff; }
         public void SetIFF(int i) { _iff = i; }
         public void SetOriginalIFFTeam(int i) { _originalIff = i; }
-        public void SetInvisMaterial(Material m) { _invis = m; }
+        public void SetInvisMaterial(Material m) { foreach (SosigLink l in Links) l.GetComponent<Renderer>().sharedMaterial = m; }
 
         public void CommandGuardPoint(Vector3 point, bool hardGuard)
         {
@@ -130,6 +136,7 @@ namespace FistVR
                 link.transform.SetParent(go.transform, false);
                 link.transform.localPosition = new Vector3(0f, part == "Head" ? 1.6f : part == "Torso" ? 1.1f : 0.5f, 0f);
                 link.AddComponent<CapsuleCollider>().radius = 0.2f;
+                link.AddComponent<MeshRenderer>();
                 Rigidbody rb = link.AddComponent<Rigidbody>();
                 SosigLink l = link.AddComponent<SosigLink>();
                 l.S = s;
