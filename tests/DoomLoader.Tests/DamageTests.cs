@@ -179,6 +179,7 @@ namespace DoomLoader.Tests
                 // Berserk: melee hits on a Sosig count ten times, others once.
                 sosig = SosigAPI.Spawn(IM.Instance.odicSosigObjsByID[SosigEnemyID.D_Melee], new SosigAPI.SpawnOptions(),
                     Body.Head.position + Vector3.right * 100f, Quaternion.identity);
+                Engine.Frame();                                      // it starts
                 BerserkPatch.Berserk = true;
                 sosig.Links[1].Damage(new Damage { Class = Damage.DamageClass.Melee, Dam_Blunt = 10f });
                 sosig.Links[1].Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_Piercing = 10f });
