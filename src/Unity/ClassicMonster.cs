@@ -686,8 +686,8 @@ namespace DoomLoader.Unity
 
         /// <summary>
         /// Action frames in order: stage 0 plays the attack sound, stage 1 starts a new flame on
-        /// the target, and stage 2 deals 20 damage and a blast at the flame if the target is still
-        /// visible.
+        /// the target, and stage 2 deals 20 damage and a 70-unit blast at the flame if the target is
+        /// still visible.
         /// </summary>
         void VileStep(FVRPlayerBody body)
         {
@@ -703,7 +703,7 @@ namespace DoomLoader.Unity
                     {
                         DoomSfx.Play("DSBAREXP", TargetPoint(body), 1f);
                         HurtTarget(20);
-                        Barrel.Blast(_flame.transform.position + Vector3.up * 0.3f, S, Layer, null, this);
+                        Barrel.Blast(_flame.transform.position + Vector3.up * 0.3f, S, Layer, null, this, 70);
                     }
                     break;
             }
