@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using DoomLoader.Doom;
 using DoomLoader.Unity;
 using FistVR;
@@ -29,11 +30,11 @@ namespace DoomLoader.Tests
         /// <summary>The monsters woken so far (those killed meanwhile too).</summary>
         private int[] Woken() { return _game.All<ClassicMonster>().Where(m => m.IsAwake || m.IsDead).Select(m => m.ThingIndex).OrderBy(i => i).ToArray(); }
 
-        /// <summary>Runs the game until the check holds, for at most ten seconds.</summary>
-        private void Until(Func<bool> check)
+        /// <summary>Runs the game until the check holds, for at most the seconds given.</summary>
+        private void Until(Func<bool> check, float seconds = 10f, [CallerLineNumber] int line = 0)
         {
-            for (float end = Time.time + 10f; Time.time < end && !check(); ) Engine.Frame();
-            Assert.True(check());
+            for (float end = Time.time + seconds; Time.time < end && !check(); ) Engine.Frame();
+            Assert.True(check(), "line " + line);
         }
 
         /// <summary>A PWAD of freedoom2's MAP01 as MAP01, MAP02..., each with the player's start at (-192, -160), facing east, and the monsters given (x, y, angle, type).</summary>
@@ -105,7 +106,7 @@ namespace DoomLoader.Tests
                 int kills = manager.KilledCount, mark = _game.Mark();
                 ClassicMonster zombie = _game.All<ClassicMonster>().First(m => m.IsAwake && m.Def.DoomType == 3004);
                 zombie.Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_TotalKinetic = 500f, Dam_Piercing = 500f });
-                Assert.Contains("Classic hit: POSS took 20 (Bullet, raw 500", _game.LogSince(mark));
+                Assert.Matches(@"Classic hit: POSS took 20 \(Bullet, raw 500;.*\), health 0/20", _game.LogSince(mark));
                 Assert.True(zombie.IsDead);
                 Assert.Contains(Heard(0.5f), s => s.StartsWith("DSPODTH"));
                 Assert.True(manager.KilledCount > kills);
@@ -129,7 +130,8 @@ namespace DoomLoader.Tests
                 new[] { 200, -160, 180, 71 },                       // pain elemental
                 new[] { 200, -160, 0, 64, 60, -160, 0, 3004 },      // arch-vile, a zombie on its way
                 new[] { 200, -160, 180, 64 },                       // arch-vile
-                new[] { -140, -160, 0, 3003, 200, -160, 180, 9 });  // a baron, looking away, in the line of a shotgun guy's fire
+                new[] { -140, -160, 0, 3003, 200, -160, 180, 9 },   // a baron, looking away, in the line of a shotgun guy's fire
+                new[] { -100, -160, 0, 2035, 100, -160, 180, 7 });  // a barrel before the spider mastermind, which stops 144 units off
             _game.Setting("General", "Pwad").BoxedValue = pwad;
             try
             {
@@ -142,6 +144,8 @@ namespace DoomLoader.Tests
                 Until(() => hears("DSSGTATK") && Hurt);
                 _game.Load("MAP03");
                 Until(() => hears("DSSKLATK") && Hurt);
+                var graze = new Damage { Class = Damage.DamageClass.Projectile, Dam_TotalKinetic = 5f };
+                Until(() => { Kind(3006)[0].Damage(graze); return hears("DSDMPAIN"); });   // it always flinches, but not in flight
 
                 _game.Load("MAP04");
                 Until(() => Kind(3006).Length > 0);                  // it spits a lost soul
@@ -167,6 +171,9 @@ namespace DoomLoader.Tests
                 // The player is healed every frame, so only they fall.
                 Until(() => { Body.ResetHealth(); return baron.CurrentMonsterTarget == shotgunner; });   // hit by its pellets
                 Until(() => { Body.ResetHealth(); return shotgunner.CurrentMonsterTarget == baron || shotgunner.IsDead; });   // which fights back or falls
+
+                _game.Load("MAP08");
+                Until(() => { Body.ResetHealth(); return Barrel.Exploded.Contains(1); }, 30f);   // thing 1, blown by its bullets
             }
             finally
             {
