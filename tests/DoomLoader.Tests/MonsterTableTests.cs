@@ -30,6 +30,16 @@ namespace DoomLoader.Tests
         }
 
         [Fact]
+        public void EveryMonsterActsInEachOfItsAttacks()
+        {
+            foreach (ClassicDef d in ClassicDef.ByType.Values)
+                Assert.All(new[] { d.Melee, d.Missile }.Where(s => s != null), s => Assert.Contains(s, f => f.Action));
+            Assert.Equal(3, ClassicDef.ByType[64].Missile.Count(f => f.Action));   // the arch-vile's sound, flame and blast
+            Assert.Equal(4, ClassicDef.ByType[67].Missile.Count(f => f.Action));   // the mancubus' raise and three volleys
+            Assert.Contains(ClassicDef.ByType[71].Death, f => f.Action);           // the pain elemental's dying spit
+        }
+
+        [Fact]
         public void SeveralLettersMakeOneStepEachAndRaiseReversesDeath()
         {
             ClassicDef demon = ClassicDef.ByType[3002], spectre = ClassicDef.ByType[58];
