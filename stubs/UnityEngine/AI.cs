@@ -65,18 +65,7 @@ namespace UnityEngine.AI
         {
             Vector3 lift = Vector3.up * (_climb + 0.1f), from = a + lift, d = b - a;
             for (int i = 0; i < _walls.Count; i += 3)
-            {
-                // Moller-Trumbore: the segment meets the triangle at a fraction of its length in 0..1.
-                Vector3 e1 = _walls[i + 1] - _walls[i], e2 = _walls[i + 2] - _walls[i], p = Vector3.Cross(d, e2);
-                float det = Vector3.Dot(e1, p);
-                if (Mathf.Abs(det) < 1e-8f) continue;
-                Vector3 s = from - _walls[i];
-                float u = Vector3.Dot(s, p) / det;
-                if (u < 0f || u > 1f) continue;
-                Vector3 q = Vector3.Cross(s, e1);
-                float w = Vector3.Dot(d, q) / det, t = Vector3.Dot(e2, q) / det;
-                if (w >= 0f && u + w <= 1f && t >= 0f && t <= 1f) return true;
-            }
+                if (Physics.TriangleHit(from, d, _walls[i], _walls[i + 1], _walls[i + 2]) <= 1f) return true;
             return false;
         }
     }

@@ -190,14 +190,20 @@ namespace UnityEngine
             {
                 int j = 6 * k;
                 if (b[j] > hi.x || b[j + 3] < lo.x || b[j + 1] > hi.y || b[j + 4] < lo.y || b[j + 2] > hi.z || b[j + 5] < lo.z) continue;
-                Vector3 a = v[tris.Corners[3 * k]], e1 = v[tris.Corners[3 * k + 1]] - a, e2 = v[tris.Corners[3 * k + 2]] - a, p = Vector3.Cross(dl, e2);
-                float det = Vector3.Dot(e1, p);
-                if (Mathf.Abs(det) < 1e-12f) continue;
-                Vector3 s = o - a, q = Vector3.Cross(s, e1);
-                float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(dl, q) / det, t = Vector3.Dot(e2, q) / det;
-                if (u >= 0f && w >= 0f && u + w <= 1f && t >= 0f && t < best) best = t;
+                best = Mathf.Min(best, TriangleHit(o, dl, v[tris.Corners[3 * k]], v[tris.Corners[3 * k + 1]], v[tris.Corners[3 * k + 2]]));
             }
             return best;
+        }
+
+        /// <summary>Where the line from o along d meets the triangle abc, in lengths of d from o (Moller-Trumbore); infinity behind o or for none.</summary>
+        internal static float TriangleHit(Vector3 o, Vector3 d, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 e1 = b - a, e2 = c - a, p = Vector3.Cross(d, e2);
+            float det = Vector3.Dot(e1, p);
+            if (Mathf.Abs(det) < 1e-12f) return float.PositiveInfinity;
+            Vector3 s = o - a, q = Vector3.Cross(s, e1);
+            float u = Vector3.Dot(s, p) / det, w = Vector3.Dot(d, q) / det, t = Vector3.Dot(e2, q) / det;
+            return u >= 0f && w >= 0f && u + w <= 1f && t >= 0f ? t : float.PositiveInfinity;
         }
 
         private static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
