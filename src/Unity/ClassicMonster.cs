@@ -337,6 +337,7 @@ namespace DoomLoader.Unity
                 if (Time.time < _lureUntil) { _agent.SetDestination(_lure); }
                 else
                 {
+                    _agent.stoppingDistance = (Def.Radius + 16) * S;
                     // A far target gets the wander offset added to the destination.
                     var destFeet = TargetFeet(body);
                     // Past 256 units, 8 m, the target point is offset by the 64..160-unit wander
@@ -397,6 +398,8 @@ namespace DoomLoader.Unity
         public void SteerTo(Vector3 p)
         {
             _lure = p; _lureUntil = Time.time + 1.5f;
+            // No stopping distance while lured, so the monster walks onto the point; the chase restores it.
+            _agent.stoppingDistance = 0f;
             // Applies at once when chasing; otherwise the lure waits, and Update only uses it if a
             // chase starts within the 1.5 s.
             if (_mode == Mode.Chase && _agent.enabled && _agent.isOnNavMesh) { _agent.SetDestination(p); _agent.isStopped = false; }

@@ -209,11 +209,8 @@ namespace DoomLoader.Tests
             ClassicMonster monster = Monster();
             monster.TeleportTo(_game.Spot(544, -420), 90f);
             monster.Hurt(1);                      // awake, chasing
-            _game.Run(4f);
-            Vector3 at = _game.Level.transform.InverseTransformPoint(monster.Feet) * 32f;
-            Assert.InRange(at.x, 540f, 548f);     // straight to the pad, not toward the player
-            Assert.InRange(at.z, -530f, -500f);   // at its line
-            Assert.InRange(_game.Level.transform.InverseTransformPoint(monster.Agent.steeringTarget).z * 32f, -570f, -540f);
+            for (int i = 0; i < 400 && (monster.Feet - _game.Spot(1312, 1120)).magnitude > 1f; i++) Engine.Frame();
+            Assert.InRange((monster.Feet - _game.Spot(1312, 1120)).magnitude, 0f, 1f);   // onto the pad, across its line, out at its destination
         }
 
         [Fact]
