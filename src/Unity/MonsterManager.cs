@@ -181,7 +181,7 @@ namespace DoomLoader.Unity
 		/// Counts thing indexes, so kills from earlier runs of the same map stay included until
 		/// ResetKills or a different map.
 		/// </summary>
-		public int KilledCount { get { return _killed.Count; } }
+		public int KilledCount { get { CheckDeaths(); return _killed.Count; } }
 
 		/// <summary>
 		/// Feet and Awake are snapshots taken when Handles runs; Teleport and Steer act on the live
@@ -1166,6 +1166,12 @@ namespace DoomLoader.Unity
 			_nextPoll = Time.time + 0.25f;
 			UpdateSosigSupply();
 			UpdateNavRebuild();
+			CheckDeaths();
+		}
+
+		/// <summary>Records the deaths not seen yet as kills and drops their ammo or weapons; living Sosigs get the stuck check.</summary>
+		void CheckDeaths()
+		{
 			for (int i = _monsters.Count - 1; i >= 0; i--)
 			{
 				var m = _monsters[i];

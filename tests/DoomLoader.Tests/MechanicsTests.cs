@@ -310,13 +310,16 @@ namespace DoomLoader.Tests
                 _game.Setting("General", "WadPath").BoxedValue = Iwad.Doom1;
                 _game.Load("E4M8");
                 int mark = _game.Mark();
+                // the kill comes in the frame before the boss check, when the monsters' 0.25 s poll has not seen it
+                var nextBossCheck = typeof(Plugin).GetField("_nextBossCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                while (Time.time + 0.02f < (float)nextBossCheck.GetValue(_game.Plugin)) Engine.Frame();
                 foreach (ClassicMonster boss in _game.All<ClassicMonster>().Where(m => m.Def.DoomType == 7))
                     while (!boss.IsDead)
                         boss.Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_TotalKinetic = 20000f, Dam_Piercing = 20000f });
-                _game.Run(1.1f);
+                _game.Run(0.1f);
                 Assert.Contains("Boss defeated on E4M8.", _game.LogSince(mark));
                 Assert.Contains("Exit from E4M8: that was the last map in this WAD.", _game.LogSince(mark));
-                Assert.Contains("Level stats: kills ", _game.LogSince(mark));
+                Assert.Contains("Level stats: kills 1/", _game.LogSince(mark));
                 Assert.Equal("D_INTER", _game.All<MusicPlayer>().Single().Playing);
                 _game.Run(0.5f);
                 Hand.Trigger();
