@@ -484,6 +484,8 @@ namespace DoomLoader.Unity
             if (burn > 0)
             {
                 if (ThingFlags.Skill == 1) burn /= 2; // I'm too young to die
+                // The exit floor's burn never takes the last point of health, so the exit check below ends the level.
+                if (f.ExitBelow11) burn = Mathf.Min(burn, (int)Ammo.HealthPercent() - 1);
                 float max = body.GetMaxHealthPlayerRaw();
                 // For example, a burn of 10 on a body with 5000 maximum health registers 500
                 // damage; on skill 1 it is first halved to 5, so 250.

@@ -284,11 +284,11 @@ namespace DoomLoader.Tests
                 Assert.Equal("DoomLevel_MAP31", _game.Level.name);
 
                 _game.Setting("General", "Pwad").BoxedValue = pwad;
-                _game.Load("MAP01");              // the player stands at the start, in sector 0
-                GM.CurrentPlayerBody.RegisterPlayerHit(GM.CurrentPlayerBody.GetMaxHealthPlayerRaw() * 0.7f);
+                _game.Load("MAP01");              // the player stands at the start, in sector 0, at full health
                 mark = _game.Mark();
-                _game.Run(1f);                    // one 20% burn: 30% -> 10%
-                Assert.Contains("Exit from MAP01 -> MAP02", _game.LogSince(mark));
+                for (int i = 0; i < 300 && !_game.LogSince(mark).Contains("Exit from"); i++) Engine.Frame();
+                Assert.Contains("Exit from MAP01 -> MAP02", _game.LogSince(mark));   // 20% burns, the last one to 1%: 100% -> 80% ... 20% -> 1%
+                Assert.DoesNotContain("You died", _game.LogSince(mark));
                 _game.Run(1.3f);
                 Assert.Equal("DoomLevel_MAP02", _game.Level.name);
                 Assert.False(GM.IsDead());        // the floor burns no more once the level has ended
