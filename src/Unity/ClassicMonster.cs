@@ -202,9 +202,9 @@ namespace DoomLoader.Unity
 
         public static void ClearAll()
         {
-            // Destroy only takes effect later in the frame, so the list is cleared here directly
-            // instead of waiting for OnDisable.
-            foreach (var m in All.ToArray()) if (m != null) Destroy(m.gameObject);
+            // Destroy only takes effect later in the frame, so each monster is switched off as it
+            // is handed to it, and the list is cleared here directly.
+            foreach (var m in All.ToArray()) if (m != null) { m.enabled = false; Destroy(m.gameObject); }
             All.Clear();
             ClassicProjectile.ClearAll();
             DoomFx.ClearAll();

@@ -119,6 +119,11 @@ namespace DoomLoader.Tests
                 _game.Press("Next map");
                 Assert.Equal("DoomLevel_MAP02", _game.Level.name);
                 Assert.Equal("MAP02", _game.Setting("General", "Map").BoxedValue);
+                _game.Load("MAP15");              // flying monsters, before a map of fewer sectors
+                int mark = _game.Mark();
+                _game.Press("Next map");
+                _game.Run(0.1f);
+                Assert.DoesNotContain("Exception", _game.LogSince(mark));   // the old level's monsters do nothing more
             }
             finally { _game.Load("MAP01"); }
         }
