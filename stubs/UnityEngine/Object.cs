@@ -106,6 +106,7 @@ namespace UnityEngine
         {
             var c = new T();
             Attach(c);
+            if (c is TextMesh) AddComponent<MeshRenderer>();   // the renderer that draws it comes with a text mesh
             if (c is MonoBehaviour mb && !Asset) Engine.Awake(mb);
             return c;
         }

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -65,6 +66,15 @@ namespace DoomLoader.Tests
         }
 
         public T[] All<T>() where T : UnityEngine.Object { return UnityEngine.Object.FindObjectsOfType<T>(); }
+
+        /// <summary>A session of its own: the example host run in a game folder with the given home, pressing the buttons; what it printed.</summary>
+        public static string Session(string game, string home, params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = game, RedirectStandardOutput = true };
+            foreach (string arg in new[] { typeof(Host).Assembly.Location }.Concat(args)) start.ArgumentList.Add(arg);
+            start.Environment["HOME"] = home;
+            using (Process p = Process.Start(start)) { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output; }
+        }
 
         private readonly Dictionary<string, KeyValuePair<DoomMap, LevelGeometryBuilder>> _maps = new Dictionary<string, KeyValuePair<DoomMap, LevelGeometryBuilder>>();
 

@@ -137,7 +137,7 @@ namespace DoomLoader.Tests
             int count = System.BitConverter.ToInt32(wad, 4), dir = System.BitConverter.ToInt32(wad, 8);
             for (int i = 0; i < count; i++)
                 if (System.Text.Encoding.ASCII.GetString(wad, dir + i * 16 + 8, 8).TrimEnd('\0') == "STBAR") wad[dir + i * 16 + 8] = (byte)'X';
-            string path = Path.Combine(_game.Folder, "nostbar.wad");
+            string path = Path.Combine(_game.Folder, "nostbar.wad"), game = Path.Combine(_game.Folder, "nofont");
             File.WriteAllBytes(path, wad);
             int mark = _game.Mark();
             try
@@ -149,12 +149,24 @@ namespace DoomLoader.Tests
                 Assert.True(_game.All<MeshRenderer>().Single(r => r.name == "Face").enabled);
                 BitmapText lid = _game.All<BitmapText>().Single();
                 Assert.Contains("{MEDIA0}100% {ARM1A0}  0%\n{CLIPA0} 50/200", Traverse.Create(lid).Field("_text").GetValue<string>());
+
+                // Without the STCFN font too, a session of its own (the lid is built once) gets the plain-text lid in Arial.
+                for (int i = 0; i < count; i++)
+                    if (System.Text.Encoding.ASCII.GetString(wad, dir + i * 16 + 8, 5) == "STCFN") wad[dir + i * 16 + 8] = (byte)'X';
+                File.WriteAllBytes(path, wad);
+                Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(game, "BepInEx", "config", "local.doomloader.cfg"), "[General]\nWadPath = " + path + "\nMap = MAP01\n");
+                string log = Game.Session(game, game, "Load");
+                Assert.Contains("Pouch skin from the WAD: no HUD font, keeping the TTF", log);
+                Assert.Contains("Doom font not found next to the DLL; using Arial.", log);
+                Assert.DoesNotContain("Exception", log);
             }
             finally
             {
                 _game.Setting("General", "WadPath").BoxedValue = Iwad.Doom2;
                 Fresh();
                 File.Delete(path);
+                if (Directory.Exists(game)) Directory.Delete(game, true);
             }
         }
 

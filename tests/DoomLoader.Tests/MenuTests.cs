@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -85,13 +84,7 @@ namespace DoomLoader.Tests
             File.CreateSymbolicLink(Path.Combine(home, "freedoom1.wad"), Iwad.Doom1);
             File.WriteAllText(Path.Combine(game, "BepInEx", "config", "local.doomloader.cfg"),
                 "[General]\nWadPath = " + Path.Combine(home, "freedoom1.wad") + "\n");
-            string Session(params string[] args)
-            {
-                var start = new ProcessStartInfo("dotnet") { WorkingDirectory = game, RedirectStandardOutput = true };
-                foreach (string arg in new[] { typeof(Host).Assembly.Location }.Concat(args)) start.ArgumentList.Add(arg);
-                start.Environment["HOME"] = home;
-                using (Process p = Process.Start(start)) { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output; }
-            }
+            string Session(params string[] args) { return Game.Session(game, home, args); }
             try
             {
                 string log = Session("Load", "wait:2", "WAD", "Load");
