@@ -105,6 +105,7 @@ namespace DoomLoader.Tests
                 MonsterManager manager = _game.All<MonsterManager>().Single();
                 int kills = manager.KilledCount, mark = _game.Mark();
                 ClassicMonster zombie = _game.All<ClassicMonster>().First(m => m.IsAwake && m.Def.DoomType == 3004);
+                GM.CurrentPlayerRoot.position = _game.Spot(216, -640);   // away, so the player doesn't take its drop
                 zombie.Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_TotalKinetic = 500f, Dam_Piercing = 500f });
                 Assert.Matches(@"Classic hit: POSS took 20 \(Bullet, raw 500;.*\), health 0/20", _game.LogSince(mark));
                 Assert.True(zombie.IsDead);
