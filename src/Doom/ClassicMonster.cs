@@ -380,7 +380,7 @@ namespace DoomLoader.Doom
         {
             double r = dist - 64;
             if (Melee == null) r -= 128;
-            if (DoomType == 64 && dist > 14 * 64)
+            if (DoomType == 64 && r > 14 * 64)
                 return 256;
             if (DoomType == 66)
             {

@@ -52,7 +52,7 @@ namespace DoomLoader.Doom
         public static bool IsHandled(int special) =>
             Floors.ContainsKey(special) || Doors.ContainsKey(special) ||
             special == 11 || special == 51 || special == 52 || special == 124 ||
-            special == 39 || special == 97;
+            special == 39 || special == 97 || special == 125 || special == 126;
 
         /// <summary>
         /// One floor row. Amount is read only by the RaiseBy rule and stays 0 for every other
@@ -346,7 +346,7 @@ namespace DoomLoader.Doom
         /// <summary>
         /// Next map in an exit's progression: ExMy goes to ExM9 on a secret exit, ExM9 returns to
         /// the episode's return map, and ExM8 leads to E(x+1)M1. MAPxx goes 15->31->32 on secret
-        /// exits, and MAP31/MAP32 lead back to MAP16 on normal exits.
+        /// exits, MAP31/MAP32 lead back to MAP16 on normal exits, and MAP30 ends the game.
         /// </summary>
         public static string NextMap(string map, bool secret, ICollection<string> available)
         {
@@ -369,13 +369,13 @@ namespace DoomLoader.Doom
                      int.TryParse(map.Substring(3), out int n))
             {
                 // Examples: MAP15 secret gives 31, MAP31 secret gives 32, MAP32 normal gives 16,
-                // and any other n gives n + 1.
+                // MAP30 is the last map and gives none, and any other n gives n + 1.
                 int dest = secret ? n == 15 ? 31 : n == 31 ? 32 : n + 1 : n == 31 || n == 32 ? 16 : n + 1;
                 // The 00 format pads one-digit numbers, so 8 becomes MAP08.
-                next = "MAP" + dest.ToString("00");
+                next = n == 30 ? null : "MAP" + dest.ToString("00");
             }
-            // Null when the name fits neither pattern, when an M9 episode falls outside 1–4, or
-            // when the computed map is not in available.
+            // Null when the name fits neither pattern, when an M9 episode falls outside 1–4, after
+            // MAP30, or when the computed map is not in available.
             return next != null && available.Contains(next) ? next : null;
         }
 

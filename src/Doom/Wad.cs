@@ -138,15 +138,19 @@ namespace DoomLoader.Doom
             int dir = BitConverter.ToInt32(data, 8);
             if (count < 0 || dir < 0 || (long)dir + (long)count * 16 > data.Length)
                 throw new InvalidOperationException("Bad WAD directory: " + path);
+            int first = Lumps.Count;
             for (int i = 0; i < count; i++)
             {
                 int p = dir + i * 16;
                 int offset = BitConverter.ToInt32(data, p);
                 int size = BitConverter.ToInt32(data, p + 4);
-                // A bad entry throws after the earlier entries of the same file have already been
-                // added to Lumps, and the file is then not recorded in Files.
+                // A bad entry takes the earlier entries of the same file back out of Lumps before
+                // it throws, and the file is then not recorded in Files.
                 if (offset < 0 || size < 0 || (long)offset + size > data.Length)
+                {
+                    Lumps.RemoveRange(first, Lumps.Count - first);
                     throw new InvalidOperationException("Bad lump entry " + i + " in WAD: " + path);
+                }
                 Lumps.Add(new Lump
                 {
                     Offset = offset,

@@ -15,8 +15,8 @@ namespace DoomLoader.Tests
         {
             // A trailing ! marks a secret exit.
             List<string> d2 = WadFile.ListMaps(Iwad.Doom2), d1 = WadFile.ListMaps(Iwad.Doom1);
-            Assert.Equal(new[] { "MAP02", "MAP16", "MAP31", "MAP32", "MAP16", "MAP16" },
-                new[] { "map01", "MAP15", "MAP15!", "MAP31!", "MAP31", "MAP32" }.Select(m => Specials.NextMap(m.TrimEnd('!'), m.EndsWith("!"), d2)));
+            Assert.Equal(new[] { "MAP02", "MAP16", "MAP31", "MAP32", "MAP16", "MAP16", null },
+                new[] { "map01", "MAP15", "MAP15!", "MAP31!", "MAP31", "MAP32", "MAP30" }.Select(m => Specials.NextMap(m.TrimEnd('!'), m.EndsWith("!"), d2)));
             Assert.Equal(new[] { "E1M9", "E1M4", "E4M3", "E2M1", null, null },
                 new[] { "E1M3!", "E1M9", "E4M9", "E1M8", "E4M8", "START" }.Select(m => Specials.NextMap(m.TrimEnd('!'), m.EndsWith("!"), d1)));
             Assert.Null(Specials.NextMap("MAP29", false, new[] { "MAP29" }));

@@ -37,6 +37,8 @@ namespace DoomLoader.Tests
             Assert.Equal(3, ClassicDef.ByType[64].Missile.Count(f => f.Action));   // the arch-vile's sound, flame and blast
             Assert.Equal(4, ClassicDef.ByType[67].Missile.Count(f => f.Action));   // the mancubus' raise and three volleys
             Assert.Contains(ClassicDef.ByType[71].Death, f => f.Action);           // the pain elemental's dying spit
+            // The arch-vile's reach of 14 * 64 counts past its 192 units less, so it may fire at 1000 and not at 1100.
+            Assert.Equal(new[] { 200, 256 }, new[] { 1000.0, 1100.0 }.Select(ClassicDef.ByType[64].MissileThreshold));
         }
 
         [Fact]
