@@ -1379,7 +1379,7 @@ namespace DoomLoader
                 {
                     Logger.LogInfo("That was the last level; back to it.");
                     PlayMapMusic(from);
-                    _monsters.Begin(_map, _builder, _level.transform, _geo.MetersPerUnit);
+                    if (_monstersOn.Value) _monsters.Begin(_map, _builder, _level.transform, _geo.MetersPerUnit);
                 }
             });
         }
