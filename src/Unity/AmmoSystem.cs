@@ -285,11 +285,14 @@ namespace DoomLoader.Unity
         /// <summary>The box's material, swapped for the flash and back only when the state changes.</summary>
         void ApplyBoxSkin(bool flash)
         {
-            // Without a WAD skin the single plain material is recoloured instead of swapped.
+            // Without a WAD skin the single plain material, put back in place of an earlier WAD's
+            // skin, is recoloured instead of swapped.
             if (_pouchRenderer == null) return;
             if (_skin == null)
             {
-                if (_plainBox != null) _plainBox.color = flash ? new Color(0.6f, 0.1f, 0.1f) : new Color(0.12f, 0.12f, 0.11f);
+                if (_plainBox == null) return;
+                if (_pouchRenderer.sharedMaterial != _plainBox) _pouchRenderer.sharedMaterials = new[] { _plainBox, _plainBox };
+                _plainBox.color = flash ? new Color(0.6f, 0.1f, 0.1f) : new Color(0.12f, 0.12f, 0.11f);
                 return;
             }
             // Skips the swap when the requested state is already shown and the renderer still
@@ -1541,7 +1544,10 @@ namespace DoomLoader.Unity
             if (!ReferenceEquals(textures, _hudIconsFor))       // new wad: its artwork replaces ours
                 BuildWadSkin(textures, palette, map.Name.StartsWith("MAP"));
             BuildHudIcons(textures, palette);
-            _pmats.Clear(); _pmeshes.Clear();   // caches belong to this level's textures/shader
+            // caches belong to this level's textures/shader; the old level's go with it
+            foreach (var m in _pmats.Values) { Destroy(m.mainTexture); Destroy(m); }
+            foreach (var m in _pmeshes.Values) Destroy(m);
+            _pmats.Clear(); _pmeshes.Clear();
             int n = 0, items = 0;
             for (int i = 0; i < map.Things.Count; i++)
             {

@@ -55,12 +55,12 @@ namespace DoomLoader.Unity
             }
             if (d.Glyphs.Count == 0 || d.LineSpacing <= 0f) return null;
             d.Atlas = new Texture2D(2, 2, TextureFormat.RGBA32, true) { name = Path.GetFileNameWithoutExtension(pngPath) };
-            if (!d.Atlas.LoadImage(File.ReadAllBytes(pngPath))) return null;
+            if (!d.Atlas.LoadImage(File.ReadAllBytes(pngPath))) { UnityEngine.Object.Destroy(d.Atlas); return null; }
             d.Atlas.filterMode = FilterMode.Trilinear;
             d.Atlas.wrapMode = TextureWrapMode.Clamp;
             d.Atlas.anisoLevel = 4;
             var sh = Shader.Find("GUI/Text Shader") ?? Shader.Find("Unlit/Transparent");
-            if (sh == null) return null;
+            if (sh == null) { UnityEngine.Object.Destroy(d.Atlas); return null; }
             d.Material = new Material(sh) { name = "DoomFont", mainTexture = d.Atlas };
             return d;
         }

@@ -27,6 +27,7 @@ namespace DoomLoader.Unity
         private string _text = "";
 
         public void Set(string text) { _text = text ?? ""; Rebuild(); }
+        void OnDestroy() { if (_mesh != null) Destroy(_mesh); }
         /// <summary>
         /// Setting the same colour does nothing, so it can be called every frame without
         /// rebuilding.
@@ -78,9 +79,11 @@ namespace DoomLoader.Unity
             if (_mesh == null)
             {
                 _mesh = new Mesh { name = "BitmapText" };
-                var mf = gameObject.GetComponent<MeshFilter>() ?? gameObject.AddComponent<MeshFilter>();
+                var mf = gameObject.GetComponent<MeshFilter>();
+                if (mf == null) mf = gameObject.AddComponent<MeshFilter>();
                 mf.sharedMesh = _mesh;
-                _mr = gameObject.GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>();
+                _mr = gameObject.GetComponent<MeshRenderer>();
+                if (_mr == null) _mr = gameObject.AddComponent<MeshRenderer>();
                 _mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 _mr.receiveShadows = false;
             }

@@ -149,7 +149,16 @@ namespace DoomLoader.Unity
         {
             foreach (var r in _hidden) if (r != null) r.enabled = true;
             _hidden.Clear();
-            if (_root != null) Destroy(_root);
+            if (_root != null)
+            {
+                // The curtain's and the screen's meshes and materials were made in Show.
+                foreach (var r in _root.transform.GetComponentsInChildren<MeshRenderer>())
+                {
+                    Destroy(r.GetComponent<MeshFilter>().sharedMesh);
+                    if (r.sharedMaterial != null) Destroy(r.sharedMaterial);
+                }
+                Destroy(_root);
+            }
             if (_tex != null) Destroy(_tex);
             _root = null; _tex = null;
             // State is cleared before the callback, so the callback can call Show again without

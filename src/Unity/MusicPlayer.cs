@@ -54,8 +54,8 @@ namespace DoomLoader.Unity
         public void Play(Song song)
         {
             // A new request replaces any unapplied one. Play(null) leaves nothing pending and
-            // clears the stop flag, so the current song keeps sounding.
-            lock (_lock) { _pending = song; _stopPending = false; }
+            // asks for a stop, as Stop does.
+            lock (_lock) { _pending = song; _stopPending = song == null; }
             // Set on the calling thread at once, so Playing reports the new name before the audio
             // thread has actually switched.
             _playing = song == null ? null : song.Name;

@@ -212,9 +212,9 @@ namespace DoomLoader.Unity
         private Vector3 SoundPos()
         {
             // Centered over the doorway footprint, at the door's current ceiling height in world
-            // space.
+            // space: the transform already carries the offset from InitialCeiling.
             Vector3 center = _area.center;
-            return new Vector3(center.x, transform.position.y + _height * MetersPerUnit, center.z);
+            return new Vector3(center.x, transform.position.y + Door.InitialCeiling * MetersPerUnit, center.z);
         }
 
         /// <summary>
@@ -599,7 +599,8 @@ namespace DoomLoader.Unity
             {
                 if (_rb == null)
                 {
-                    _rb = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
+                    _rb = GetComponent<Rigidbody>();
+                    if (_rb == null) _rb = gameObject.AddComponent<Rigidbody>();
                     _rb.isKinematic = true;
                     _rb.useGravity = false;
                     _rb.interpolation = RigidbodyInterpolation.Interpolate;

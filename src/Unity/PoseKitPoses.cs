@@ -69,7 +69,7 @@ namespace DoomLoader.Unity
             {
                 if (_stamp != "none")
                 {
-                    Posed.Clear(); AutoCopySources.Clear(); Cache.Clear(); _stamp = "none";
+                    Posed.Clear(); AutoCopySources.Clear(); Cache.Clear(); _stamp = "none"; Version++;
                     log.LogWarning("PoseKit pose folder not found: " + folder);
                 }
                 return;
@@ -78,12 +78,12 @@ namespace DoomLoader.Unity
             string[] files = Directory.GetFiles(folder, "*.json");
             long stampHash = 0;
             // Only the newest write time is kept. Three files whose newest tick value is T give
-            // the stamp "3:T", and saving any file or the config moves T forward and forces a
-            // reload.
+            // the stamp "3:T" ("3:T+cfg" while the loader config exists), and saving any file or
+            // the config moves T forward and forces a reload, as does adding or deleting the config.
             foreach (string f in files) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(f).Ticks);
             string cfg = Path.Combine(Paths.ConfigPath, "gt3posekit.loader.cfg");
             if (File.Exists(cfg)) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(cfg).Ticks);
-            string stamp = files.Length + ":" + stampHash;
+            string stamp = files.Length + ":" + stampHash + (File.Exists(cfg) ? "+cfg" : "");
             if (stamp == _stamp) return;
             _stamp = stamp;
             Version++;

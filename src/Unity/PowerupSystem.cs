@@ -595,7 +595,12 @@ namespace DoomLoader.Unity
 
         private void DestroyAutomap()
         {
-            if (_automap != null) Destroy(_automap);
+            if (_automap != null)
+            {
+                // The line and arrow meshes were made here, so they go with the map.
+                foreach (var mf in _automap.transform.GetComponentsInChildren<MeshFilter>(true)) Destroy(mf.sharedMesh);
+                Destroy(_automap);
+            }
             // Fields are cleared so that UpdateAutomap and ApplyEffects see no map until the next
             // build.
             _automap = null; _marker = null;
