@@ -82,8 +82,9 @@ namespace DoomLoader.Unity
             // the config moves T forward and forces a reload, as does adding or deleting the config.
             foreach (string f in files) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(f).Ticks);
             string cfg = Path.Combine(Paths.ConfigPath, "gt3posekit.loader.cfg");
-            if (File.Exists(cfg)) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(cfg).Ticks);
-            string stamp = files.Length + ":" + stampHash + (File.Exists(cfg) ? "+cfg" : "");
+            bool hasCfg = File.Exists(cfg);
+            if (hasCfg) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(cfg).Ticks);
+            string stamp = files.Length + ":" + stampHash + (hasCfg ? "+cfg" : "");
             if (stamp == _stamp) return;
             _stamp = stamp;
             Version++;
