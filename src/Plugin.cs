@@ -1405,7 +1405,7 @@ namespace DoomLoader
             int sector = _builder.SectorAt(head.x, head.z);
             // Sector special 9 marks a secret sector. The HashSet's Add returns false for a sector
             // already counted, so each secret logs once.
-            if (sector >= 0 && _map.Sectors[sector].Special == 9 && _secretsFound.Add(sector))
+            if (sector >= 0 && _map.Sectors[sector].Special == Intermission.SecretSpecial && _secretsFound.Add(sector))
                 Logger.LogInfo("Secret found (sector " + sector + "): " + _secretsFound.Count + " on " + _map.Name + ".");
         }
 
@@ -1440,7 +1440,7 @@ namespace DoomLoader
                     }
                 }
                 foreach (Sector s in _map.Sectors)
-                    if (s.Special == 9) stats.TotalSecrets++;
+                    if (s.Special == Intermission.SecretSpecial) stats.TotalSecrets++;
             }
             // Kills are capped at the total, so monsters counted beyond the map's own things
             // cannot exceed 100%.

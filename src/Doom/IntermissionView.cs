@@ -147,24 +147,24 @@ namespace DoomLoader.Doom
         {
             // Sounds follow the frame count, not the counter, so the pistol fires every fourth
             // frame whatever the step size.
-            bool tick = (_bcnt & 3) == 0;
+            bool tick = _bcnt % Intermission.PistolEveryTics == 0;
             switch (_sp)
             {
                 case 2:       // "kills"
                     // Steps of 2 from -1. For KillPct 5 the counts go 1, 3, 5, and the third tic
                     // clamps and leaves the state. For 0 the first tic clamps at once.
-                    _cntKills += 2;
+                    _cntKills += Intermission.CountPerTic;
                     if (tick) snd.Add("DSPISTOL");
                     if (_cntKills >= _s.KillPct) { _cntKills = _s.KillPct; snd.Add("DSBAREXP"); _sp++; }
                     break;
                 case 4:       // "items"
-                    _cntItems += 2;
+                    _cntItems += Intermission.CountPerTic;
                     if (tick) snd.Add("DSPISTOL");
                     if (_cntItems >= _s.ItemPct) { _cntItems = _s.ItemPct; snd.Add("DSBAREXP"); _sp++; }
                     break;
 
                 case 6:       // "secrets"
-                    _cntSecret += 2;
+                    _cntSecret += Intermission.CountPerTic;
                     if (tick) snd.Add("DSPISTOL");
                     if (_cntSecret >= _s.SecretPct) { _cntSecret = _s.SecretPct; snd.Add("DSBAREXP"); _sp++; }
                     break;
@@ -173,11 +173,11 @@ namespace DoomLoader.Doom
                     if (tick) snd.Add("DSPISTOL");
                     // Time and par rise by 3 seconds per tic. The state is left only when both
                     // have reached their totals; with a negative ParSeconds, only time counts.
-                    _cntTime += 3;
+                    _cntTime += Intermission.TimePerTic;
                     if (_cntTime >= _s.Seconds) _cntTime = _s.Seconds;
                     if (_s.ParSeconds >= 0)
                     {
-                        _cntPar += 3;
+                        _cntPar += Intermission.TimePerTic;
                         if (_cntPar >= _s.ParSeconds)
                         {
                             _cntPar = _s.ParSeconds;

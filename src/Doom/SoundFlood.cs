@@ -18,11 +18,11 @@ namespace DoomLoader.Doom
             foreach (var l in map.Linedefs)
             {
                 if (l.Front < 0 || l.Back < 0) continue;
-                if (!l.Has(4)) continue;
+                if (!l.Has(Linedef.TwoSided)) continue;
                 int s0 = map.Sidedefs[l.Front].Sector;
                 int s1 = map.Sidedefs[l.Back].Sector;
                 if (s0 == s1) continue;
-                int blocked = l.Has(64) ? 1 : 0;
+                int blocked = l.Has(Linedef.BlockSound) ? 1 : 0;
                 _links[s0].Add(new[] { s1, blocked });
                 _links[s1].Add(new[] { s0, blocked });
             }

@@ -439,7 +439,7 @@ namespace DoomLoader.Unity
         /// Staging buffer for the rendered bar, four bytes per pixel of a 320 by 32 image, reused
         /// every redraw.
         /// </summary>
-        readonly byte[] _barBuf = new byte[320 * 32 * 4];
+        readonly byte[] _barBuf = new byte[DoomLoader.Doom.StatusBar.Width * DoomLoader.Doom.StatusBar.Height * 4];
         readonly DoomLoader.Doom.StatusBarState _barState = new DoomLoader.Doom.StatusBarState();
         /// <summary>
         /// Face timers: end of the ouch and grin expressions and the next idle look change.

@@ -125,13 +125,13 @@ namespace DoomLoader.Unity
             {
                 // The sample point is 0.4 m below the head.
                 var pc = player.Head.position - Vector3.up * 0.4f;
-                if (InReach(center, pc, s, 16f, mask, blast))
+                if (InReach(center, pc, s, ClassicRules.PlayerRadius, mask, blast))
                 {
                     // DamageAt receives map-unit offsets on the horizontal plane only, plus a
                     // target radius: 16 for the player, 20 for Sosigs, the monster's own radius,
                     // and 10 for barrels.
                     int dam = BarrelRules.DamageAt(
-                        (pc.x - center.x) / s, (pc.z - center.z) / s, 16d, blast);
+                        (pc.x - center.x) / s, (pc.z - center.z) / s, ClassicRules.PlayerRadius, blast);
                     if (ThingFlags.Skill == 1) dam /= 2; // I'm Too Young To Die
                     // registers through ArmorPatch, so armor, invincibility and pause all apply
                     var hw = player.GetMaxHealthPlayerRaw();

@@ -184,9 +184,9 @@ namespace DoomLoader.Unity
             m._health = def.Health;
             // Flag bit 8 marks an ambush monster; Alert skips these, so only sight or damage wakes
             // them.
-            m.Ambush = (thing.Flags & 8) != 0;
+            m.Ambush = (thing.Flags & ThingFlags.Ambush) != 0;
             m._facing = thing.Angle;
-            m._reaction = 8; // Doom reaction time
+            m._reaction = CR.ReactionTics; // Doom reaction time
             m._agent = agent; m._col = col; m._mf = mf; m._mr = mr; m._spriteT = sprite.transform;
             // Idle monsters stand still; isStopped is only touched on the mesh, because Unity
             // rejects it for an agent that is off the NavMesh.
@@ -234,7 +234,7 @@ namespace DoomLoader.Unity
         /// <summary>
         /// The player is treated as a 16-unit radius.
         /// </summary>
-        float TargetRadius => TargetIsMonster ? _target.Def.Radius : 16f;
+        float TargetRadius => TargetIsMonster ? _target.Def.Radius : CR.PlayerRadius;
         void HurtTarget(int dmg)
         {
             if (TargetIsMonster) _target.Hurt(dmg, this, _target.Center);
@@ -564,7 +564,7 @@ namespace DoomLoader.Unity
             dir = Quaternion.Euler(0, (float)CR.SpreadDegrees(Rng, !TargetIsMonster && InvisibilityPatch.Invisible), 0) * dir;
             dir.Normalize();
             // 2048 units, 64 m.
-            float range = 2048f * S;
+            float range = CR.MissileRange * S;
             int dmg = CR.BulletDamage(Rng);
             var hits = Physics.RaycastAll(aim, dir, range, 1 << Layer, QueryTriggerInteraction.Ignore);
             var best = default(RaycastHit); bool gotMesh = false;
@@ -593,7 +593,7 @@ namespace DoomLoader.Unity
             t = 0;
             var head = body.Head.position;
             var feet = PlayerFeet(body);
-            float r = 16 * S; // Doom envelope
+            float r = CR.PlayerRadius * S; // Doom envelope
             var o = new Vector2(from.x - head.x, from.z - head.z);
             var d = new Vector2(dir.x, dir.z);
             float a = d.sqrMagnitude;
@@ -753,7 +753,7 @@ namespace DoomLoader.Unity
             if (MonsterManager.Sample(transform.position, out var nh, 2f)) _agent.Warp(nh.position);
             _agent.baseOffset = 0f;
             if (_agent.isOnNavMesh) _agent.isStopped = true;
-            _reaction = 8; _nextRepath = 0;
+            _reaction = CR.ReactionTics; _nextRepath = 0;
             StartSeq(Def.Raise, Mode.Raise);
         }
 
@@ -773,7 +773,7 @@ namespace DoomLoader.Unity
                 // as 16 units wide.
                 bool hitTarget = TargetIsMonster
                     ? Vector3.Distance(from + move, _target.Center) < r + _target.Def.Radius * S
-                    : DistToPlayer(body, from + move) < r + 16 * S;
+                    : DistToPlayer(body, from + move) < r + CR.PlayerRadius * S;
                 if (hitTarget)
                 {
                     // Damage is ChargeMul times 1..8.
@@ -873,7 +873,7 @@ namespace DoomLoader.Unity
             {
                 // A monster attacker becomes the target and holds it for 2.857 s, which is 100
                 // tics.
-                _target = source; _thresholdUntil = Time.time + 2.857143f;
+                _target = source; _thresholdUntil = Time.time + CR.ThresholdSeconds;
             }
             else if (source == null && Time.time >= _thresholdUntil) _target = null;
             // Lets the next missile check fire at once, skipping reaction time and the distance
@@ -984,7 +984,7 @@ namespace DoomLoader.Unity
             {
                 double d = HorizontalUnits(tgt);
                 float toPlayer = Mathf.Atan2(tgt.z - eye.z, tgt.x - eye.x) * Mathf.Rad2Deg;
-                if (Mathf.Abs(Mathf.DeltaAngle(_facing, toPlayer)) > 90 && d > 64) return false;
+                if (Mathf.Abs(Mathf.DeltaAngle(_facing, toPlayer)) > 90 && d > CR.MeleeRange) return false;
             }
             return Clear(eye, tgt);
         }

@@ -169,7 +169,7 @@ namespace DoomLoader.Unity
 
             // A player hit is a next position within the missile radius plus 16 scaled units of
             // the player. For example, Radius 6 with S of 1/32 gives (6 + 16) / 32 = 0.6875.
-            if (ClassicMonster.DistToPlayer(body, pos + step) < radius + 16f * s)
+            if (ClassicMonster.DistToPlayer(body, pos + step) < radius + ClassicRules.PlayerRadius * s)
             {
                 ClassicMonster.HurtPlayer(damage);
                 Explode(pos + step);
