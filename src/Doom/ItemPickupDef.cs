@@ -60,7 +60,7 @@ namespace DoomLoader.Doom
                     if (health >= Cap && !Always) return false;
                     // Max keeps health from dropping when it is already above the cap, so a health
                     // bonus at 200 is still taken and leaves 200.
-                    health = System.Math.Max(health, System.Math.Min((float)Cap, health + Amount));
+                    health = System.Math.Max(health, System.Math.Min(Cap, health + Amount));
                     return true;
                 case ItemKind.Armor:
                     // Armour replaces rather than adds. Green armour (100) is refused while
@@ -73,7 +73,7 @@ namespace DoomLoader.Doom
                 case ItemKind.ArmorBonus:
                     // Bonuses always get taken, raise armour up to 200 and give class 1 when there
                     // was none.
-                    st.Armor = System.Math.Min((float)Cap, st.Armor + Amount);
+                    st.Armor = System.Math.Min(Cap, st.Armor + Amount);
                     if (st.ArmorClass == 0) st.ArmorClass = 1;
                     st.Raise();
                     return true;

@@ -148,9 +148,8 @@ namespace DoomLoader.Unity
                         continue;
                     }
                     if (!Font.TryGet(p.Ch, out var g)) continue;
-                    char c = p.Ch;
                     // Spaces only advance the pen.
-                    if (c != ' ')
+                    if (p.Ch != ' ')
                     {
                         // Glyph quads are padded: each starts Pad units left of the pen and is
                         // CellH tall, with its top Pad units above the ascent.

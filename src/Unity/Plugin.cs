@@ -181,7 +181,7 @@ namespace DoomLoader.Unity
                     StartOpening(); return true;
                 case DoorAction.OpenWaitClose:
                     _stayOpen = false; _reopenAt = -1f;
-                    if (_state == State.Open) { _waitUntil = Time.time + (float)WaitSeconds; return false; }
+                    if (_state == State.Open) { _waitUntil = Time.time + WaitSeconds; return false; }
                     if (_state != State.Opening) { StartOpening(); }
                     return true;
                 case DoorAction.Close:
@@ -283,7 +283,7 @@ namespace DoomLoader.Unity
                         _state = State.Open;
                         // The hold timer starts on arrival, so an OpenWaitClose door stays fully
                         // open for at least WaitSeconds.
-                        _waitUntil = Time.time + (float)WaitSeconds;
+                        _waitUntil = Time.time + WaitSeconds;
                         RaiseChanged();
                     }
                     break;
@@ -303,7 +303,7 @@ namespace DoomLoader.Unity
                         }
                         else
                         {
-                            _waitUntil = Time.time + (float)WaitSeconds;
+                            _waitUntil = Time.time + WaitSeconds;
                         }
                     }
                     break;
@@ -712,7 +712,7 @@ namespace DoomLoader.Unity
                 case State.Moving:
                     if (MoveTo(_target))
                     {
-                        DoomSfx.Play(_lift ? "DSPSTOP" : "DSPSTOP", SoundPos(), 0.8f);
+                        DoomSfx.Play("DSPSTOP", SoundPos(), 0.8f);
                         if (_lift) { _state = State.Wait; _waitUntil = Time.time + LiftWait; }
                         else { _state = State.Idle; }
                         RaiseSettled();
