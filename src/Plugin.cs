@@ -59,7 +59,7 @@ namespace DoomLoader
         private ConfigEntry<string> _mapName;
         private ConfigEntry<float> _scale;
         private ConfigEntry<float> _originHeight;
-        private ConfigEntry<float> _originSide;
+        private ConfigEntry<float> _originOffset;
         private ConfigEntry<int> _brightness;
         private ConfigEntry<KeyboardShortcut> _loadKey;
         private ConfigEntry<string> _firstScene;
@@ -204,9 +204,9 @@ namespace DoomLoader
                 "Folder the wrist menu's WAD button cycles through (and its subfolders). Empty = the folder WadPath is in. " +
                 "IWADs play on their own; PWADs (map packs) are paired with a matching IWAD (DOOM II-style maps with DOOM2.WAD, ExMy maps with DOOM.WAD).");
             _mapName = Config.Bind("General", "Map", "E1M1", "Map to load (ExMy or MAPxx).");
-            _scale = Config.Bind("General", "MetersPerUnit", (1f) / 32f, "World scale. 1/32 makes the 56-unit Doom player 1.75 m tall.");
+            _scale = Config.Bind("General", "MetersPerUnit", 1f / 32f, "World scale. 1/32 makes the 56-unit Doom player 1.75 m tall.");
             _originHeight = Config.Bind("General", "OriginHeight", 500f, "Height (m) at which the Doom map is built, to keep it clear of the host scene.");
-            _originSide = Config.Bind("General", "OriginOffset", 3000f,
+            _originOffset = Config.Bind("General", "OriginOffset", 3000f,
                 "How far (m) east and north of the host scene the Doom map is built. Keeps the level's NavMesh well away from the scene's " +
                 "own, which otherwise captured monsters (they spawned under the map or vanished).");
             _brightness = Config.Bind("Visuals", "BrightnessBoost", 8, "Colormap steps to brighten sector lighting by (0 = Doom's far-distance darkness, 16+ = nearly fullbright).");
@@ -679,11 +679,11 @@ namespace DoomLoader
                 // A PWAD's style comes from its first map name: MAPxx means DOOM II style,
                 // anything else Doom 1 style. An IWAD with no maps counts as not MAP-style when
                 // matched.
-                bool ii = pwad.Value[0].StartsWith("MAP");
+                bool doom2Style = pwad.Value[0].StartsWith("MAP");
                 string best = null; int score = -1;
                 foreach (var iwad in iwads)
                 {
-                    if ((iwad.Value.Count > 0 && iwad.Value[0].StartsWith("MAP")) != ii) continue;
+                    if ((iwad.Value.Count > 0 && iwad.Value[0].StartsWith("MAP")) != doom2Style) continue;
                     string name = Path.GetFileName(iwad.Key).ToUpperInvariant();
                     // Score 3 for DOOM2.WAD or DOOM.WAD, 2 for other names starting with DOOM, 1
                     // otherwise. The strict > keeps the first IWAD among equal scores, which is
@@ -691,7 +691,7 @@ namespace DoomLoader
                     int s = name == "DOOM2.WAD" || name == "DOOM.WAD" ? 3 : name.StartsWith("DOOM") ? 2 : 1;
                     if (s > score) { best = iwad.Key; score = s; }
                 }
-                if (best == null) { Logger.LogInfo("No " + (ii ? "DOOM II" : "DOOM") + "-style IWAD for " + Path.GetFileName(pwad.Key) + "; skipped."); continue; }
+                if (best == null) { Logger.LogInfo("No " + (doom2Style ? "DOOM II" : "DOOM") + "-style IWAD for " + Path.GetFileName(pwad.Key) + "; skipped."); continue; }
                 choices.Add(new WadChoice { Iwad = best, Pwad = pwad.Key,
                     Label = Path.GetFileNameWithoutExtension(pwad.Key) + " (" + Path.GetFileNameWithoutExtension(best) + ")", Maps = pwad.Value });
             }
@@ -819,7 +819,7 @@ namespace DoomLoader
                 LevelBuilder builder = new LevelBuilder(Logger, _textures, _palette, _brightness.Value);
                 // The level is built far from the scene origin, at OriginOffset east and north and
                 // OriginHeight up, so its NavMesh and colliders stay apart from the host scene.
-                _level = builder.Build(geo, map.Name, new Vector3(_originSide.Value, _originHeight.Value, _originSide.Value), mpu);
+                _level = builder.Build(geo, map.Name, new Vector3(_originOffset.Value, _originHeight.Value, _originOffset.Value), mpu);
                 if (builder.AnimatedCount > 0)
                     Logger.LogInfo("Animated textures: " + builder.AnimatedCount + " materials (" + _textures.Animations.All.Count + " sequences from the " + _textures.Animations.Source + ").");
                 Dictionary<int, DoorController> doors = new Dictionary<int, DoorController>();
@@ -1366,10 +1366,9 @@ namespace DoomLoader
             // undoes the pause, and the level's monsters are rebuilt if it stays on the same map.
             _monsters.Clear(); // no monsters while this screen is up
             ArmorPatch.Paused = true; // Doom pauses while the screen is up
-            int dummyEpisode;
             // D_DM2INT is played when ParseMapNumber succeeds for the map or the WAD has no
             // D_INTER lump; otherwise D_INTER.
-            PlayMusicLump(Intermission.ParseMapNumber(from, out dummyEpisode) || _wad.Find("D_INTER") == null ? "D_DM2INT" : "D_INTER");
+            PlayMusicLump(Intermission.ParseMapNumber(from, out _) || _wad.Find("D_INTER") == null ? "D_DM2INT" : "D_INTER");
             _intermission.Show(new IntermissionView(_textures, _palette, stats), _level.transform, () =>
             {
                 ArmorPatch.Paused = false;
@@ -1477,7 +1476,7 @@ namespace DoomLoader
                 ? FistVR.GM.CurrentPlayerBody.Head.position - Vector3.up * 1.6f : feet;
             FistVR.GM.CurrentMovementManager.TeleportToPoint(feet, true,
                 new Vector3(Mathf.Cos(radians), 0f, Mathf.Sin(radians)));
-            // ResetPath must follow the teleport; the existing comment explains what it prevents.
+            // ResetPath must follow the teleport.
             _lines.ResetPath(); // walk-overs that already happened don't re-fire from the new place
             DoomSfx.Play("DSTELEPT", feet, 1f);
             TeleportFog.Spawn(from);

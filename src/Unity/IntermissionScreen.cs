@@ -75,18 +75,18 @@ namespace DoomLoader.Unity
             if (unlit != null) mr.sharedMaterial = new Material(unlit) { color = Color.black };
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
-            _tex = new Texture2D(320, 200, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+            _tex = new Texture2D(IntermissionView.W, IntermissionView.H, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
 
             var quad = new GameObject("Screen");
             quad.transform.SetParent(_root.transform, false);
             quad.transform.localPosition = new Vector3(0f, 0f, 2.5f);
             // A 3.2 by 2.4 face is 4:3, so the 320x200 image is stretched vertically.
             quad.transform.localScale = new Vector3(3.2f, 2.4f, 1f);
-            var qm = new Mesh { name = "DoomIntermissionQuad" }; var _m = qm; _m.vertices = new[] {
+            var qm = new Mesh { name = "DoomIntermissionQuad" }; qm.vertices = new[] {
                 new Vector3(-0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f),
                 new Vector3( 0.5f,  0.5f, 0f), new Vector3( 0.5f, -0.5f, 0f) };
-            _m.uv = new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) };
-            _m.triangles = new[] { 0, 1, 2, 0, 2, 3 }; qm.RecalculateBounds();
+            qm.uv = new[] { new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0) };
+            qm.triangles = new[] { 0, 1, 2, 0, 2, 3 }; qm.RecalculateBounds();
             quad.AddComponent<MeshFilter>().sharedMesh = qm;
             var qr = quad.AddComponent<MeshRenderer>();
             qr.sharedMaterial = new Material(Shader.Find("Unlit/Texture")) { mainTexture = _tex };
@@ -133,13 +133,13 @@ namespace DoomLoader.Unity
         {
             // Source rows run top-down and texture rows bottom-up, so row y goes to row 199-y; row
             // 0 fills the 320 entries from index 63680.
-            var bgra = _view.Render();
-            var px = new Color32[320 * 200];
-            for (int y = 0; y < 200; y++)
+            var rgba = _view.Render();
+            var px = new Color32[IntermissionView.W * IntermissionView.H];
+            for (int y = 0; y < IntermissionView.H; y++)
             {
-                int s = y * 320 * 4, d = (199 - y) * 320;
-                for (int x = 0; x < 320; x++, s += 4)
-                    px[d + x] = new Color32(bgra[s], bgra[s + 1], bgra[s + 2], 255);
+                int s = y * IntermissionView.W * 4, d = (IntermissionView.H - 1 - y) * IntermissionView.W;
+                for (int x = 0; x < IntermissionView.W; x++, s += 4)
+                    px[d + x] = new Color32(rgba[s], rgba[s + 1], rgba[s + 2], 255);
             }
             _tex.SetPixels32(px);
             _tex.Apply(false, false);

@@ -76,15 +76,15 @@ namespace DoomLoader.Unity
             }
 
             string[] files = Directory.GetFiles(folder, "*.json");
-            long stampHash = 0;
+            long newestTicks = 0;
             // Only the newest write time is kept. Three files whose newest tick value is T give
             // the stamp "3:T" ("3:T+cfg" while the loader config exists), and saving any file or
             // the config moves T forward and forces a reload, as does adding or deleting the config.
-            foreach (string f in files) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(f).Ticks);
+            foreach (string f in files) newestTicks = Math.Max(newestTicks, File.GetLastWriteTimeUtc(f).Ticks);
             string cfg = Path.Combine(Paths.ConfigPath, "gt3posekit.loader.cfg");
             bool hasCfg = File.Exists(cfg);
-            if (hasCfg) stampHash = Math.Max(stampHash, File.GetLastWriteTimeUtc(cfg).Ticks);
-            string stamp = files.Length + ":" + stampHash + (hasCfg ? "+cfg" : "");
+            if (hasCfg) newestTicks = Math.Max(newestTicks, File.GetLastWriteTimeUtc(cfg).Ticks);
+            string stamp = files.Length + ":" + newestTicks + (hasCfg ? "+cfg" : "");
             if (stamp == _stamp) return;
             _stamp = stamp;
             Version++;
@@ -228,8 +228,7 @@ namespace DoomLoader.Unity
             }
             // Otherwise the score is edit distance over the longer length: ar15a2 vs ar15b needs 2
             // edits over 6 characters, giving about 0.67.
-            int d = Levenshtein(A, B);
-            return 1f - (float)d / (float)Math.Max(A.Length, B.Length);
+            return 1f - (float)Levenshtein(A, B) / Math.Max(A.Length, B.Length);
         }
 
         private static string Normalize(string s)
@@ -251,7 +250,7 @@ namespace DoomLoader.Unity
             int prevDigit = -1;
             foreach (char c in s)
             {
-                bool d = char.IsDigit(c) ? true : false;
+                bool d = char.IsDigit(c);
                 if ((d ? 1 : 0) != prevDigit && cur.Length > 0) { tokens.Add(cur.ToString()); cur.Length = 0; }
                 prevDigit = d ? 1 : 0;
                 cur.Append(c);

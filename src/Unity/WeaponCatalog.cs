@@ -113,7 +113,7 @@ namespace DoomLoader.Unity
             if (all == null && IM.OD != null) { all = IM.OD.Values; src = "item database"; }
 
             // The counters below distinguish an empty source from an empty filtered pool.
-            int checkedN = 0, wrongKind = 0, modded = 0, setF = 0, funcF = 0, noPose = 0;
+            int checkedN = 0, wrongKind = 0, modded = 0, wrongSet = 0, wrongCategory = 0, noPose = 0;
             var seen = new HashSet<string>();
             if (all != null) foreach (var o in all)
             {
@@ -125,8 +125,8 @@ namespace DoomLoader.Unity
                 // Under PosedOnly the modded and tag-set filters are skipped, so any posed weapon
                 // of the right kind and slot qualifies.
                 if (!PosedOnly && o.IsModContent && !IncludeModded) { modded++; continue; }
-                if (!PosedOnly && !AllowedSets.Contains(o.TagSet)) { setF++; continue; }
-                if (!Fits(o, cat)) { funcF++; continue; }
+                if (!PosedOnly && !AllowedSets.Contains(o.TagSet)) { wrongSet++; continue; }
+                if (!Fits(o, cat)) { wrongCategory++; continue; }
                 if (PosedOnly && !PoseKitPoses.HasPose(o)) { noPose++; continue; }
                 pool.Add(o);
             }
@@ -142,7 +142,7 @@ namespace DoomLoader.Unity
                 for (int i = 0; i < pool.Count && i < 12; i++) names.Add(pool[i].ItemID);
                 Log.LogInfo("Random " + cat + " pool: " + pool.Count + " guns (" + string.Join(", ", names.ToArray()) +
                     (pool.Count > 12 ? ", ..." : "") + ") from " + src + ": checked " + checkedN + ", rejected " + wrongKind + " wrong item category, " +
-                    modded + " modded, " + setF + " other sets, " + funcF + " other categories" + (PosedOnly ? ", " + noPose + " without PoseKit poses" : "") + ".");
+                    modded + " modded, " + wrongSet + " other sets, " + wrongCategory + " other categories" + (PosedOnly ? ", " + noPose + " without PoseKit poses" : "") + ".");
                 if (pool.Count == 0) Log.LogWarning("Random " + cat + " pool is empty" + (PosedOnly ? " (no posed weapons of this kind)" : "") + "; the fixed gun is used instead.");
             }
             return pool;
