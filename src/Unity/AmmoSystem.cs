@@ -383,14 +383,14 @@ namespace DoomLoader.Unity
             {
                 // The up and down faces use forward as their second axis, because up would be
                 // parallel to their normal and give a zero cross product.
-                var right = Mathf.Abs(n.y) > 0.5f ? Vector3.forward : Vector3.up;
-                var side = Vector3.Cross(n, right);
-                float w = Mathf.Abs(Vector3.Dot(side, size)), ht = Mathf.Abs(Vector3.Dot(right, size));
+                var faceUp = Mathf.Abs(n.y) > 0.5f ? Vector3.forward : Vector3.up;
+                var side = Vector3.Cross(n, faceUp);
+                float w = Mathf.Abs(Vector3.Dot(side, size)), ht = Mathf.Abs(Vector3.Dot(faceUp, size));
                 var c = Vector3.Scale(n, h);
                 int baseI = verts.Count;
                 foreach (var uv in new[] { new Vector2(-1, -1), new Vector2(-1, 1), new Vector2(1, 1), new Vector2(1, -1) })
                 {
-                    verts.Add(c + side * (uv.x * w * 0.5f) + right * (uv.y * ht * 0.5f));
+                    verts.Add(c + side * (uv.x * w * 0.5f) + faceUp * (uv.y * ht * 0.5f));
                     // UVs are in metres times uvPerMeter, so a 0.3 m edge at 5 per metre spans 1.5
                     // texture repeats, keeping the texture's world scale equal on every face.
                     uvs.Add(new Vector2((uv.x + 1) * 0.5f * w, (uv.y + 1) * 0.5f * ht) * uvPerMeter);
@@ -1215,8 +1215,8 @@ namespace DoomLoader.Unity
             mag.ReloadMagWithTypeUpToAmount(AM.GetDefaultRoundClass(mag.RoundType), rounds);
 
             // A magazine can refuse part of the load: the shortfall goes back to the pool rather than vanishing.
-            int short_ = rounds - mag.m_numRounds;
-            if (short_ > 0) Pool.Add(type, short_ * roundCost);
+            int shortfall = rounds - mag.m_numRounds;
+            if (shortfall > 0) Pool.Add(type, shortfall * roundCost);
 
             return mag;
         }
@@ -1304,10 +1304,10 @@ namespace DoomLoader.Unity
             // capacity wins, ties going to base content. Wanting 50 among 30, 50 and 100 picks 50.
             if (chosen == null && _preferredCap.TryGetValue(key, out var wanted))
             {
-                var called = new List<FVRObject>();
-                if (gun.ObjectWrapper != null && gun.ObjectWrapper.CompatibleMagazines != null) called.AddRange(gun.ObjectWrapper.CompatibleMagazines);
-                if (IM.CompatMags != null && IM.CompatMags.TryGetValue(gun.MagazineType, out var same) && same != null) called.AddRange(same);
-                foreach (var m in called)
+                var candidates = new List<FVRObject>();
+                if (gun.ObjectWrapper != null && gun.ObjectWrapper.CompatibleMagazines != null) candidates.AddRange(gun.ObjectWrapper.CompatibleMagazines);
+                if (IM.CompatMags != null && IM.CompatMags.TryGetValue(gun.MagazineType, out var same) && same != null) candidates.AddRange(same);
+                foreach (var m in candidates)
                 {
                     if (m == null || m.MagazineType != gun.MagazineType) continue;
                     if (m.MagazineCapacity <= 0) continue;
@@ -1393,10 +1393,10 @@ namespace DoomLoader.Unity
         /// Cost of one round of a type in Doom units, set per weapon when it is placed (the BFG's
         /// rounds cost 40 cells each).  Anything unlisted costs 1.
         /// </summary>
-        public static readonly Dictionary<FireArmRoundType, int> SlotCost = new Dictionary<FireArmRoundType, int>();
+        public static readonly Dictionary<FireArmRoundType, int> RoundCost = new Dictionary<FireArmRoundType, int>();
 
         /// <summary>Which Doom resource each of H3VR's round types feeds, learned at weapon setup.</summary>
-        public static readonly Dictionary<FireArmRoundType, DoomAmmo> SlotAmmo = new Dictionary<FireArmRoundType, DoomAmmo>();
+        public static readonly Dictionary<FireArmRoundType, DoomAmmo> RoundAmmo = new Dictionary<FireArmRoundType, DoomAmmo>();
 
         /// <summary>
         /// Missing entries and stored costs of 1 or less all give 1.
@@ -1404,7 +1404,7 @@ namespace DoomLoader.Unity
         public static int CostFor(FireArmRoundType t)
         {
             // The BFG's registered cost of 40 is returned as 40; a stored 0 or negative becomes 1.
-            return SlotCost.TryGetValue(t, out var c) && c > 1 ? c : 1;
+            return RoundCost.TryGetValue(t, out var c) && c > 1 ? c : 1;
         }
 
         /// <summary>
@@ -1413,7 +1413,7 @@ namespace DoomLoader.Unity
         /// </summary>
         public static DoomAmmo AmmoFor(FireArmRoundType t)
         {
-            if (SlotAmmo.TryGetValue(t, out var known)) return known;
+            if (RoundAmmo.TryGetValue(t, out var known)) return known;
             string n = t.ToString().ToLowerInvariant();
             if (n.Contains("gauge") || n.Contains("12g") || n.Contains("20g") || n.Contains("8g_") || n == "a410")
                 return DoomAmmo.Shells;
@@ -1474,8 +1474,8 @@ namespace DoomLoader.Unity
             _arms[0] = true;
             // The pistol's round type is forced to bullets at cost 1, overriding any mapping from
             // earlier weapons.
-            SlotAmmo[_pistol.RoundType] = DoomAmmo.Bullets;
-            SlotCost.Remove(_pistol.RoundType);
+            RoundAmmo[_pistol.RoundType] = DoomAmmo.Bullets;
+            RoundCost.Remove(_pistol.RoundType);
 
             yield return null;   // let Awake/Start finish building it
 
@@ -1759,7 +1759,7 @@ namespace DoomLoader.Unity
             public string[] MagazineIds = new string[0];
             public int PreferredCapacity;
             /// <summary>
-            /// Copied into SlotCost for the weapon's round type, unless the catalog supplied the
+            /// Copied into RoundCost for the weapon's round type, unless the catalog supplied the
             /// item, in which case the cost is 1.
             /// </summary>
             public int AmmoPerRound = 1;   // Doom ammo used per round
@@ -1853,8 +1853,8 @@ namespace DoomLoader.Unity
             var rise = Vector3.up * (Mathf.Sin(Time.time * 2f + w.Phase) * BobMeters);
             // Subtracting the rotated, scaled mesh centre keeps that centre at the hover point, so
             // the gun turns around its middle.
-            var spin = w.Hover + rise - lie * Vector3.Scale(w.LocalCenter, w.Gun.transform.lossyScale);
-            w.Gun.transform.SetPositionAndRotation(spin, lie);
+            var position = w.Hover + rise - lie * Vector3.Scale(w.LocalCenter, w.Gun.transform.lossyScale);
+            w.Gun.transform.SetPositionAndRotation(position, lie);
             // a non-kinematic body keeps no velocity while it hovers
             if (w.Body != null && !w.Body.isKinematic)
             {
@@ -1884,11 +1884,11 @@ namespace DoomLoader.Unity
                     def = new WeaponDef { DoomType = 0, Name = "Pistol", Ids = PistolIds, SearchName = PistolIds.Length > 0 ? PistolIds[0] : "M9", Category = WeaponCategory.Pistol, PreferAction = FVRObject.OTagFirearmAction.None, Ammo = DoomAmmo.Bullets };
                     break;
                 case DoomLoader.Doom.DropWeapon.Shotgun:
-                    if (!WeaponDefs.TryGetValue(2001, out var shotty)) return;
-                    def = CopyDef(shotty); break;
+                    if (!WeaponDefs.TryGetValue(2001, out var shotgun)) return;
+                    def = CopyDef(shotgun); break;
                 case DoomLoader.Doom.DropWeapon.Chaingun:
-                    if (!WeaponDefs.TryGetValue(2002, out var gun)) return;
-                    def = CopyDef(gun); break;
+                    if (!WeaponDefs.TryGetValue(2002, out var chaingun)) return;
+                    def = CopyDef(chaingun); break;
                 default: return;
             }
             // Safe because def is always a fresh object, never the shared table entry.
@@ -1975,8 +1975,8 @@ namespace DoomLoader.Unity
             {
                 // Any earlier mapping for this caliber is overwritten by the newest weapon that
                 // uses it.
-                SlotAmmo[gun.RoundType] = wd.Ammo;
-                SlotCost[gun.RoundType] = cost;
+                RoundAmmo[gun.RoundType] = wd.Ammo;
+                RoundCost[gun.RoundType] = cost;
                 if (gun.Magazine != null)
                 {
                     if (gun.Magazine.IsIntegrated)    // en-bloc: nothing to eject, just empty it
