@@ -443,9 +443,9 @@ namespace DoomLoader.Doom
 
         public static double SpreadDegrees(Random rng, bool invisible)
         {
-            const double raw = 360.0 / 4294967296.0;
-            double deg = (rng.Next(256) - rng.Next(256)) * raw * 1048576.0;
-            if (invisible) deg += (rng.Next(256) - rng.Next(256)) * raw * 2097152.0;
+            const double degPerAngleUnit = 360.0 / 4294967296.0;
+            double deg = (rng.Next(256) - rng.Next(256)) * degPerAngleUnit * 1048576.0;
+            if (invisible) deg += (rng.Next(256) - rng.Next(256)) * degPerAngleUnit * 2097152.0;
             return deg;
         }
 

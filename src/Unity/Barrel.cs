@@ -134,10 +134,10 @@ namespace DoomLoader.Unity
                         (pc.x - center.x) / s, (pc.z - center.z) / s, ClassicRules.PlayerRadius, blast);
                     if (ThingFlags.Skill == 1) dam /= 2; // I'm Too Young To Die
                     // registers through ArmorPatch, so armor, invincibility and pause all apply
-                    var hw = player.GetMaxHealthPlayerRaw();
+                    var maxHp = player.GetMaxHealthPlayerRaw();
                     // Damage is read as points out of 100: 40 points against a max of 250 gives a
                     // hit of 100, which ArmorPatch may then reduce.
-                    if (dam > 0 && hw > 0) player.RegisterPlayerHit(dam / 100f * hw, true, 0);
+                    if (dam > 0 && maxHp > 0) player.RegisterPlayerHit(dam / 100f * maxHp, true, 0);
                 }
             }
 

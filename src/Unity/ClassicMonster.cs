@@ -560,23 +560,23 @@ namespace DoomLoader.Unity
         /// </summary>
         void FireBullet(FVRPlayerBody body, Vector3 aimAt)
         {
-            var aim = Muzzle; var dir = (aimAt - aim);
+            var origin = Muzzle; var dir = (aimAt - origin);
             dir = Quaternion.Euler(0, (float)CR.SpreadDegrees(Rng, !TargetIsMonster && InvisibilityPatch.Invisible), 0) * dir;
             dir.Normalize();
             // 2048 units, 64 m.
             float range = CR.MissileRange * S;
             int dmg = CR.BulletDamage(Rng);
-            var hits = Physics.RaycastAll(aim, dir, range, 1 << Layer, QueryTriggerInteraction.Ignore);
-            var best = default(RaycastHit); bool gotMesh = false;
+            var hits = Physics.RaycastAll(origin, dir, range, 1 << Layer, QueryTriggerInteraction.Ignore);
+            var best = default(RaycastHit); bool gotHit = false;
             foreach (var h in hits)
             {
                 if (h.collider.gameObject == gameObject) continue;
                 if (h.collider.GetComponent<DoomDecoration>() != null) continue; // passable prop
-                if (!gotMesh || h.distance < best.distance) { best = h; gotMesh = true; }
+                if (!gotHit || h.distance < best.distance) { best = h; gotHit = true; }
             }
-            bool hitBody = RayHitsPlayer(body, aim, dir, out float pt);
-            if (hitBody && pt <= range && (!gotMesh || pt < best.distance)) { HurtPlayer(dmg); return; }
-            if (!gotMesh) return;
+            bool hitBody = RayHitsPlayer(body, origin, dir, out float pt);
+            if (hitBody && pt <= range && (!gotHit || pt < best.distance)) { HurtPlayer(dmg); return; }
+            if (!gotHit) return;
             var target = best.collider.GetComponent<ClassicMonster>();
             if (target != null) { target.Hurt(dmg, this, best.point); return; }
             var barrel = best.collider.GetComponent<Barrel>();
@@ -814,17 +814,17 @@ namespace DoomLoader.Unity
             float groundY = transform.position.y - _agent.baseOffset;
             // The desired baseOffset puts the monster's centre at the target's centre, or 0.3 m
             // below the player's head.
-            float targetCenterY = (TargetIsMonster ? _target.Center.y : body.Head.position.y - 0.3f)
+            float wantOffset = (TargetIsMonster ? _target.Center.y : body.Head.position.y - 0.3f)
                 - Def.Height * S * 0.5f - groundY;
-            float ceiling = float.MaxValue;
+            float clearance = float.MaxValue;
             var local = Root.InverseTransformPoint(transform.position) / S;
             int s = Builder.SectorAt(local.x, local.z);
             // Clearance is the sector ceiling in world space minus the ground and the body height,
             // read live through CeilingOf when it is set.
-            if (s >= 0) ceiling = Root.TransformPoint(new Vector3(0, (CeilingOf != null ? CeilingOf(s) : Map.Sectors[s].Ceiling) * S, 0)).y - groundY - Def.Height * S;
-            targetCenterY = Mathf.Clamp(targetCenterY, 0f, Mathf.Max(0f, ceiling));
+            if (s >= 0) clearance = Root.TransformPoint(new Vector3(0, (CeilingOf != null ? CeilingOf(s) : Map.Sectors[s].Ceiling) * S, 0)).y - groundY - Def.Height * S;
+            wantOffset = Mathf.Clamp(wantOffset, 0f, Mathf.Max(0f, clearance));
             // Climbs or sinks at 140 units per second, about 4.4 m/s.
-            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, targetCenterY, 140f * S * Time.deltaTime);
+            _agent.baseOffset = Mathf.MoveTowards(_agent.baseOffset, wantOffset, 140f * S * Time.deltaTime);
         }
 
         // ---------- damage ----------

@@ -359,7 +359,7 @@ namespace DoomLoader.Unity
 			}
 			// Starts the box at the first corner instead of the origin, so the bounds hold only
 			// real geometry.
-			bool first = false;
+			bool hasBounds = false;
 			foreach (var c in cols)
 			{
 				if (c.sharedMesh == null) continue;
@@ -372,7 +372,7 @@ namespace DoomLoader.Unity
 				for (int i = 0; i < 8; i++)
 				{
 					Vector3 p = m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? mb.min.x : mb.max.x, (i & 2) == 0 ? mb.min.y : mb.max.y, (i & 4) == 0 ? mb.min.z : mb.max.z));
-					if (!first) { bounds = new Bounds(p, Vector3.zero); first = true; }
+					if (!hasBounds) { bounds = new Bounds(p, Vector3.zero); hasBounds = true; }
 					else bounds.Encapsulate(p);
 				}
 			}
@@ -911,17 +911,17 @@ namespace DoomLoader.Unity
 				// Fetched again because the short-circuit above leaves tmpl unassigned for
 				// classics, which C# rejects.
 				templates.TryGetValue(t.Type, out tmpl);
-				int td = builder.SectorAt(t.X, t.Y);
-				if (td < 0) continue;
+				int sector = builder.SectorAt(t.X, t.Y);
+				if (sector < 0) continue;
 				// Spawn point at the thing's map position, on its sector's floor height.
-				Vector3 p = root.TransformPoint(new Vector3(t.X * s, map.Sectors[td].Floor * s, t.Y * s));
+				Vector3 p = root.TransformPoint(new Vector3(t.X * s, map.Sectors[sector].Floor * s, t.Y * s));
 				NavMeshHit hit;
 				bool onMesh = Sample(p, out hit, 1.5f, -1);
 				if (!onMesh && Sample(p, out hit, 6f, -1) && Mathf.Abs(hit.position.y - p.y) < 24f * s) onMesh = true;
 				// Logs at most five monsters placed far off their floor.
 				if (onMesh && Mathf.Abs(hit.position.y - p.y) > 24f * s && offFloor++ < 5)
-					Log.LogInfo("  " + MonsterDef.ByType[t.Type].Name + " (thing " + i + ", sector " + td + ") placed " + (hit.position.y - p.y).ToString("+0.00;-0.00") + " m off its floor, " + Vector3.Distance(new Vector3(hit.position.x, 0f, hit.position.z), new Vector3(p.x, 0f, p.z)).ToString("0.00") + " m sideways");
-				if (!onMesh) { failed++; if (failed <= 8) Log.LogInfo("  could not place " + MonsterDef.ByType[t.Type].Name + " (thing " + i + " at " + t.X + "," + t.Y + ", sector " + td + ") on the NavMesh"); continue; }
+					Log.LogInfo("  " + MonsterDef.ByType[t.Type].Name + " (thing " + i + ", sector " + sector + ") placed " + (hit.position.y - p.y).ToString("+0.00;-0.00") + " m off its floor, " + Vector3.Distance(new Vector3(hit.position.x, 0f, hit.position.z), new Vector3(p.x, 0f, p.z)).ToString("0.00") + " m sideways");
+				if (!onMesh) { failed++; if (failed <= 8) Log.LogInfo("  could not place " + MonsterDef.ByType[t.Type].Name + " (thing " + i + " at " + t.X + "," + t.Y + ", sector " + sector + ") on the NavMesh"); continue; }
 				if (isClassic)
 				{
 					ClassicMonster m = null;
@@ -944,7 +944,7 @@ namespace DoomLoader.Unity
 			_job = null;
 			yield return new WaitForSeconds(5f);
 			if (gen != _generation) yield break;
-			var pbody = GM.CurrentPlayerBody != null ? GM.CurrentPlayerBody.Head : null;
+			var head = GM.CurrentPlayerBody != null ? GM.CurrentPlayerBody.Head : null;
 			int kept = 0;
 			// Five seconds in, logs the state of the first six Sosigs.
 			foreach (var m in _monsters)
@@ -955,7 +955,7 @@ namespace DoomLoader.Unity
 					var s2 = m.Sosig;
 					bool friend = s2.Priority != null && s2.Priority.IsFriend(playerIFF);
 					bool fresh = s2.Priority != null && s2.Priority.HasFreshTarget();
-					float d = pbody != null ? Vector3.Distance(pbody.position, PositionOf(s2)) : -1f;
+					float d = head != null ? Vector3.Distance(head.position, PositionOf(s2)) : -1f;
 					Log.LogInfo("  Sosig " + kept + ": IFF " + s2.GetIFF() + ", player is " + (friend ? "FRIEND" : "enemy") + ", order " + s2.CurrentOrder + ", state " + s2.BodyState + ", has target " + fresh + ", " + d.ToString("0.0") + " m from you" + (s2.E != null ? ", sight " + s2.E.MaximumSightRange.ToString("0") + " m" : ""));
 				}
 			}
