@@ -431,9 +431,9 @@ namespace DoomLoader.Doom
             // further down.
             if (poly.Count < 3) return;
             // A child with the 0x8000 bit set is a subsector index, not a node.
-            if ((child & 0x8000) != 0)
+            if ((child & Node.SubsectorBit) != 0)
             {
-                EmitSubsector(child & ~0x8000, poly);
+                EmitSubsector(child & ~Node.SubsectorBit, poly);
                 return;
             }
             Node n = _map.Nodes[child];
@@ -591,14 +591,14 @@ namespace DoomLoader.Doom
             // The normal only steers AddTri's winding; floors face up and ceilings face down.
             V3 normal = new V3(0, up ? 1 : -1, 0);
             // polygons with more than three corners are fanned around their centroid
-            double cx = 0, cz2 = 0;
+            double cx = 0, cy = 0;
             // Polygons with more than three corners are fanned from the vertex average, which lies
             // inside because subsector cells are convex; a triangle is emitted as it stands.
-            bool any = poly.Count > 3;
-            if (any)
+            bool fanFromCentre = poly.Count > 3;
+            if (fanFromCentre)
             {
-                foreach (D2 p in poly) { cx += p.X; cz2 += p.Y; }
-                cx /= poly.Count; cz2 /= poly.Count;
+                foreach (D2 p in poly) { cx += p.X; cy += p.Y; }
+                cx /= poly.Count; cy /= poly.Count;
             }
             // A missing flat texture still gets collision below, so the surface can be walked on
             // without being seen.
@@ -615,11 +615,11 @@ namespace DoomLoader.Doom
                     // adjoining flats line up; x = 96 gives u = 1.5.
                     s.Uvs.Add(new V2((float)(p.X / 64.0), (float)(p.Y / 64.0)));
                 }
-                if (any)
+                if (fanFromCentre)
                 {
                     int c = s.Verts.Count;
-                    s.Verts.Add(P(cx, cz2, z));
-                    s.Uvs.Add(new V2((float)(cx / 64.0), (float)(cz2 / 64.0)));
+                    s.Verts.Add(P(cx, cy, z));
+                    s.Uvs.Add(new V2((float)(cx / 64.0), (float)(cy / 64.0)));
                     for (int i = 0; i < poly.Count; i++)
                         AddTri(s.Verts, s.Tris, c, baseIndex + i, baseIndex + (i + 1) % poly.Count, normal);
                 }
@@ -634,10 +634,10 @@ namespace DoomLoader.Doom
                 CollisionChunk c2 = g.GetCollision(poly.Count + 1, false);
                 int baseIndex = c2.Verts.Count;
                 foreach (D2 p in poly) c2.Verts.Add(P(p.X, p.Y, z));
-                if (any)
+                if (fanFromCentre)
                 {
                     int c = c2.Verts.Count;
-                    c2.Verts.Add(P(cx, cz2, z));
+                    c2.Verts.Add(P(cx, cy, z));
                     for (int i = 0; i < poly.Count; i++)
                     {
                         int a = baseIndex + i, b = baseIndex + (i + 1) % poly.Count;
@@ -988,7 +988,7 @@ namespace DoomLoader.Doom
             // subsectors.
             if (_map.Nodes.Count == 0) return _map.Subsectors.Count > 0 ? _map.SubsectorSector(0) : -1;
             int child = _map.Nodes.Count - 1;
-            while ((child & 0x8000) == 0)
+            while ((child & Node.SubsectorBit) == 0)
             {
                 Node n = _map.Nodes[child];
                 // Same side test as Clip: a value at or below zero goes right, so points on a
@@ -997,7 +997,7 @@ namespace DoomLoader.Doom
                 child = cross <= 0 ? n.RightChild : n.LeftChild;
             }
             // The loop ends only at a leaf, so the result is always the sector of some subsector.
-            return _map.SubsectorSector(child & ~0x8000);
+            return _map.SubsectorSector(child & ~Node.SubsectorBit);
         }
 
         /// <summary>
@@ -1013,15 +1013,15 @@ namespace DoomLoader.Doom
         // Points stored in the grid cells covering the segment's bounding box, with one cell of margin.
         private static IEnumerable<D2> AlongSegment(Dictionary<long, List<D2>> grid, D2 a, D2 b, double cell)
         {
-            // ax..ay is the X cell range and cx0..cy0 the Y cell range, each widened by one cell;
+            // minCx..maxCx is the X cell range and minCy..maxCy the Y cell range, each widened by one cell;
             // a segment from (10, 10) to (130, 20) with 64-unit cells scans X cells -1..3 and Y
             // cells -1..1.
-            int ax = (int)Math.Floor(Math.Min(a.X, b.X) / cell) - 1;
-            int ay = (int)Math.Floor(Math.Max(a.X, b.X) / cell) + 1;
-            int cx0 = (int)Math.Floor(Math.Min(a.Y, b.Y) / cell) - 1;
-            int cy0 = (int)Math.Floor(Math.Max(a.Y, b.Y) / cell) + 1;
-            for (int cx = ax; cx <= ay; cx++)
-                for (int cy = cx0; cy <= cy0; cy++)
+            int minCx = (int)Math.Floor(Math.Min(a.X, b.X) / cell) - 1;
+            int maxCx = (int)Math.Floor(Math.Max(a.X, b.X) / cell) + 1;
+            int minCy = (int)Math.Floor(Math.Min(a.Y, b.Y) / cell) - 1;
+            int maxCy = (int)Math.Floor(Math.Max(a.Y, b.Y) / cell) + 1;
+            for (int cx = minCx; cx <= maxCx; cx++)
+                for (int cy = minCy; cy <= maxCy; cy++)
                 {
                     List<D2> cand;
                     if (!grid.TryGetValue(GridKey(cx, cy), out cand)) continue;

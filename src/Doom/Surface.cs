@@ -13,7 +13,7 @@ namespace DoomLoader.Doom
     // Grouped by (texture, flat, lighting, masked, line) so the built geometry
     // has a handful of materials instead of one per surface.
     //
-    // LevelGeometry's geometry-build types: the surface accumulator, the
+    // LevelGeometry's building types: the surface accumulator, the
     // collision chunks, and a geometry group.
     public sealed class Surface
     {

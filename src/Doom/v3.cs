@@ -4,7 +4,7 @@
  */
 namespace DoomLoader.Doom
 {
-    // LevelGeometry's flat data types (geometry build).
+    // LevelGeometry's flat data types.
     public struct V3
     {
         public float X, Y, Z;

@@ -170,8 +170,7 @@ namespace DoomLoader.Unity
                 }
                 if (ok) { info.Images = frs; info.Names = anim.Frames; info.Tics = anim.Tics; }
             }
-            var tm = new Material(s.Masked && _cutout != null ? _cutout : _opaque) { name = key };
-            m = tm;
+            m = new Material(s.Masked && _cutout != null ? _cutout : _opaque) { name = key };
             if (m.HasProperty("_Cutoff")) m.SetFloat("_Cutoff", 0.5f);
             if (m.HasProperty("_Color")) m.color = Color.white;
             if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0f);
@@ -240,12 +239,12 @@ namespace DoomLoader.Unity
             Texture2D tex;
             if (info.Textures.TryGetValue(key, out tex)) return tex;
             var img = info.Images[frame];
-            var t = new Texture2D(img.Width, img.Height, TextureFormat.RGBA32, false)
+            tex = new Texture2D(img.Width, img.Height, TextureFormat.RGBA32, false)
             { name = (info.Names != null ? info.Names[frame] : info.Name) + "_cm" + cm,
               filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat, anisoLevel = 4 };
             // Pixels come pre-flipped bottom-up as RGBA32; Apply with true drops the CPU copy,
             // since cached textures are never edited again.
-            tex = t; tex.LoadRawTextureData(img.ToRgbaBottomUp(_palette, cm)); tex.Apply(false, true);
+            tex.LoadRawTextureData(img.ToRgbaBottomUp(_palette, cm)); tex.Apply(false, true);
             info.Textures[key] = tex;
             return tex;
         }
@@ -281,7 +280,7 @@ namespace DoomLoader.Unity
         {
             // A layer named ColOnlyHead is preferred; NameToLayer gives -1 when no layer has that
             // name.
-            int asMask = LayerMask.NameToLayer("ColOnlyHead");
+            int colOnlyHeadLayer = LayerMask.NameToLayer("ColOnlyHead");
             int move = 0; bool moveKnown = false;
             var mm = FistVR.GM.CurrentMovementManager;
             if (mm != null)
@@ -308,7 +307,7 @@ namespace DoomLoader.Unity
                 && (!moveKnown || (move & (1 << l)) != 0)   // movement must collide with it,
                 && (!bulletsKnown || (bullets & (1 << l)) == 0);  // bullets must not
             int layer = -1;
-            if (ok(asMask)) layer = asMask;
+            if (ok(colOnlyHeadLayer)) layer = colOnlyHeadLayer;
             else if (moveKnown && bulletsKnown)
                 for (int l = 0; l < 32 && layer < 0; l++)
                     if (ok(l) && LayerMask.LayerToName(l).Length > 0) layer = l;

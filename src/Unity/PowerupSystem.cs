@@ -96,13 +96,13 @@ namespace DoomLoader.Unity
             public float Until;
         }
 
-        public void OnLevelLoaded(DoomMap map, LevelGeometryBuilder builder, LevelBuilder unity,
+        public void OnLevelLoaded(DoomMap map, LevelGeometryBuilder geoBuilder, LevelBuilder levelBuilder,
             Transform root, float s)
         {
             // The name is compared before it is overwritten, to tell a new map from a reload of
             // the same one.
             bool newMap = _mapName != map.Name;
-            _map = map; _geoBuilder = builder; _builder = unity; _root = root; _s = s;
+            _map = map; _geoBuilder = geoBuilder; _builder = levelBuilder; _root = root; _s = s;
             _mapName = map.Name;
             _levelActive = true;
             // On a new map, only grabbed, unmounted parts survive. On a reload, every grabbed part
@@ -518,12 +518,12 @@ namespace DoomLoader.Unity
             Color solid = new Color(0.9f, 0.1f, 0.1f), floor = new Color(0.75f, 0.5f, 0.25f), ceil = new Color(1f, 0.9f, 0.2f);
             foreach (Linedef l in _map.Linedefs)
             {
-                if ((l.Flags & 0x0080) != 0) continue; // never drawn on the map
+                if ((l.Flags & Linedef.NeverOnMap) != 0) continue; // never drawn on the map
                 Color c;
                 // One-sided lines and lines with flag 0x0020 are drawn solid. Two-sided lines are
                 // coloured by a floor change first, then a ceiling change, and lines between
                 // sectors of equal heights are skipped.
-                if (l.Back < 0 || (l.Flags & 0x0020) != 0) c = solid;
+                if (l.Back < 0 || (l.Flags & Linedef.Secret) != 0) c = solid;
                 else
                 {
                     Sector a = _map.Sectors[_map.Sidedefs[l.Front].Sector], b = _map.Sectors[_map.Sidedefs[l.Back].Sector];
